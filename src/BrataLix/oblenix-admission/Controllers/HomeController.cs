@@ -1,0 +1,274 @@
+using System;
+using System.Data;
+using System.Data.Entity;
+using System.IO;
+using System.Linq.Expressions;
+using System.Net;
+using System.Web;
+using System.Web.Mvc;
+using System.Web.Security;
+using bratalix.Gutils;
+using bratalix.Models;
+using System.Web.Script.Serialization;
+using System.Dynamic;
+
+namespace bratalix.Controllers
+{
+    public partial class HomeController : Controller
+    {
+       
+        #region Apply Stage4 application form
+        [HttpPost]
+        public ActionResult Apply(string caste, string domicile, string address1, string address2, string pincode
+            , string address3, string cid, string nriaddress, string typeofnation, string hdnstudentid, string examcity1, string examcity2
+            , string typeofgender,string address4, string address5,string address6)
+        {
+            if (hdnstudentid != null)
+            {
+                getstudentnameqrystring(hdnstudentid);
+                getappnoqrystring(hdnstudentid);
+            }
+            string applyquery = "";
+            string Message = "";
+            string photopath = "";
+            string imgfilename = "";
+            string ppath = "";
+            try
+            {
+                int maxfilesize = 1000000; //bytes
+                var collection = Request.Files;
+                for (int i = 0; i < collection.Count; i++)
+                {
+                    var file = collection[i];
+                    if (file != null && file.ContentLength > 0)
+                    {
+                        //To save file, use SaveAs method
+                        photopath = Path.GetFileName(file.FileName);
+                        photopath = photopath.Replace("'", "`");
+                        photopath = photopath.Replace(" ", string.Empty);
+                        ppath = Server.MapPath("~/profileimages/");
+                        string extty = Path.GetExtension(file.FileName);
+
+                        if (Session["appno"] != null || Session["firstname"] != null)
+                        {
+                            imgfilename = Convert.ToInt32(Session["appno"]) + "_" + Convert.ToString(Session["firstname"]) + extty;
+                        }
+                        else
+                        {
+                            imgfilename = "temp_" + DateTime.Now.Ticks + extty;
+                        }
+
+                        var path = Path.Combine(Server.MapPath("~/profileimages/" + imgfilename));
+                        if (file.ContentLength < maxfilesize)
+                        {
+                            if (Directory.Exists(ppath))
+                            {
+                                if (extty == ".png" || extty == ".jpg" || extty == ".jpeg" || extty == ".PNG" || extty == ".JPG" || extty == ".JPEG")
+                                {
+                                    file.SaveAs(path);
+                                }
+                                else
+                                {
+                                    TempData["uploadphotosize"] = true;
+                                    return View();
+                                }
+                            }
+                        }
+                        else
+                        {
+                            TempData["uploadphoto"] = true;
+                            return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                errorlog(e.ToString(), "insertstage4", "form", Convert.ToInt32(Session["student_id"]));
+                return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
+            }
+
+            string permanentaddr = "";
+            try
+            {
+                if (typeofnation == "nri")
+                {
+                    domicile = "";
+                    caste = "";
+                    permanentaddr = nriaddress;
+                }
+                else if (typeofnation == "indian")
+                {
+                    permanentaddr = address1;
+                }
+
+                if (Session["student_id"] != null)
+                {
+                    #region start SalesForce
+                    ServicePointManager.Expect100Continue = true;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    string SelesForceError = "";
+                    int flagg = 0;
+
+                    string data = "";
+
+                    var SalesForceID = getSalesForceId(Convert.ToString(Session["student_id"]));
+                    Session["appno"] = getappnoqrystring(Convert.ToString(Session["student_id"]));
+
+                    #region JsonBody
+                    data = "{\"data\":{";
+                    data += "\"id\":\"" + SalesForceID + "\",";
+                    data += "\"Citypreference1\":\"" + examcity1 + "\",";
+                    data += "\"Citypreference2\":\"" + examcity2 + "\",";
+                    data += "\"Category\":\"" + getCategoryName(caste) + "\",";
+                    data += "\"Areyoudomicileofuttrakhand\":\"" + domicile + "\",";
+                    data += "\"Houseno\":\"" + address1 + "\",";
+                    data += "\"Careof\":\"" + address2 + "\",";
+                    data += "\"Address\":\"" + address3 + "\",";
+                    data += "\"Pincode\":\"" + pincode + "\",";
+                    data += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
+                    data += "\"Company\":\"OBLENIX\"";
+                    data += "}}";
+                    #endregion
+
+                    try
+                    {
+                        #region StartToken
+                        var SalesForceReq = (HttpWebRequest)WebRequest.Create(SalesForceTokenurl);
+                        SalesForceReq.ContentType = "application/json";
+                        SalesForceReq.Method = "POST";
+                        using (var dataStream = new StreamWriter(SalesForceReq.GetRequestStream()))
+                        {
+                            logger.write("//// SalesForce-S4-TokenRequest " + Session["phone"].ToString() + "-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + " --- Request Data" + data + "/////");
+                            dataStream.Flush();
+                            dataStream.Close();
+                        }
+                        var salesForceResp = (HttpWebResponse)SalesForceReq.GetResponse();
+                        using (var streamReader = new StreamReader(salesForceResp.GetResponseStream()))
+                        {
+                            var SalesForceTokenResult = streamReader.ReadToEnd();
+                            if ((SalesForceTokenResult != null) && (SalesForceTokenResult != ""))
+                            {
+                                JavaScriptSerializer SalesForcejss = new JavaScriptSerializer();
+                                dynamic SalesForcedss = SalesForcejss.Deserialize<object>(SalesForceTokenResult);
+                                if (!string.IsNullOrEmpty(SalesForcedss["access_token"]))
+                                {
+                                    try
+                                    {
+                                        #region starttoken
+                                        var forcetoken = "Bearer " + SalesForcedss["access_token"];
+                                        SalesForceReq = (HttpWebRequest)WebRequest.Create(SalesForceLeadStep4);
+                                        SalesForceReq.Headers.Add("authorization", forcetoken);
+                                        SalesForceReq.ContentType = "application/json";
+                                        SalesForceReq.Method = "POST";
+                                        SalesForceReq.ContentLength = data.Length;
+                                        SalesForceReq.KeepAlive = false;
+                                        using (var dataStream = new StreamWriter(SalesForceReq.GetRequestStream()))
+                                        {
+                                            dataStream.Write(data);
+                                        }
+
+                                        var SalesForceResponse = (HttpWebResponse)SalesForceReq.GetResponse();
+                                        using (var responseReader = new StreamReader(SalesForceResponse.GetResponseStream()))
+                                        {
+                                            var SalesForceResult = responseReader.ReadToEnd();
+                                            if ((SalesForceResult != null) && (SalesForceResult != ""))
+                                            {
+                                                JavaScriptSerializer Salesjs = new JavaScriptSerializer();
+                                                dynamic Salesdssd = Salesjs.Deserialize<object>(SalesForceResult);
+                                                if (Salesdssd["id"] != null)
+                                                {
+                                                    if (!string.IsNullOrEmpty(Salesdssd["id"]))
+                                                    {
+                                                        logger.write("//// SalesForce-S1-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesForceID + " /////");
+                                                        loggersummary.write("//// SalesForce-S1-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesForceID + " /////");
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    string salesMessage = Convert.ToString(Salesdssd["message"]);
+                                                    SelesForceError += salesMessage;
+                                                    logger.write("//// SalesForce-S1:-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + salesMessage + " /////");
+                                                }
+                                            }
+                                            else
+                                            {
+                                                SelesForceError += Convert.ToString(SalesForceResult);
+                                            }
+                                            logger.write("//// SalesForce-S4-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + SalesForceResult);
+                                        }
+                                        #endregion
+                                    }
+                                    catch (WebException es)
+                                    {
+                                        var SelesForceStep4Exception = es.Response != null ? new StreamReader(es.Response.GetResponseStream()).ReadToEnd() : es.Message;
+                                        SelesForceError += SelesForceStep4Exception;
+                                        logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SelesForceStep4Exception + " /////");
+                                    }
+                                }
+                                else
+                                {
+                                    logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForcedss["access_token"] + " /////");
+                                }
+                            }
+                        }
+                        #endregion
+                    }
+                    catch (WebException ee)
+                    {
+                        var strr = ee.Response != null ? new StreamReader(ee.Response.GetResponseStream()).ReadToEnd() : ee.Message;
+                        SelesForceError += strr;
+                        logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + strr + " /////");
+                    }
+                    #region More
+                    if (!string.IsNullOrEmpty(SelesForceError))
+                    {
+                        flagg = 1;
+                    }
+                    else
+                    {
+                        int sss = getSalesForceException(Convert.ToString(Session["student_id"]));
+                        if (sss > 0)
+                        {
+                            flagg = 1;
+                        }
+                    }
+                    #endregion
+
+                    #endregion // End SalesForce
+                    //update query
+                    applyquery = "update student_online set category='" + u.CleanQueryString(caste) + "', domicle='" + u.CleanQueryString(domicile) + "', "
+                     + " address_permanent1='" + u.CleanQueryString(permanentaddr) + "',address_permanent2='" + u.CleanQueryString(address2) + "',address_permanent3='" + u.CleanQueryString(address3) + "' "
+                     + " ,address_permanent4='" + u.CleanQueryString(address4) + "',address_permanent5='" + u.CleanQueryString(address5) + "',address_permanent6='" + u.CleanQueryString(address6) 
+                     + "',Ppincode='" + u.CleanQueryString(pincode) + "',fillstatus='Complete', uploadimg='" + u.CleanQueryString(imgfilename) + "',trdate=getdate(),examcity='" + u.CleanQueryString(examcity1 ?? string.Empty) + "',examcity2='" + u.CleanQueryString(examcity2 ?? string.Empty) + "',"
+                 + "SF_Status4='" + u.CleanQueryString(SelesForceError) + "',SF_Flag=" + flagg + "  where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+
+                    DataSet ds = dbu.executeQuery(applyquery);
+                    if (ds != null)
+                    {
+                        string updatestage = "update tb_student_application_support set complete_stage='4' where student_id=" + Convert.ToInt32(Session["student_id"]);
+                        DataSet ds1 = dbu.executeQuery(updatestage);
+                        if (ds1 != null)
+                        {
+                            Session["stage"] = 4;
+                            Session["complate_status"] = "Complete";
+                            return RedirectToAction("Thankyou", new { student_id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
+                        }
+
+                    }
+
+                }
+            }
+            catch (Exception e)
+            {
+                errorlog(e.ToString(), "insertstage4", "form", Convert.ToInt32(Session["student_id"]));
+                return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
+            }
+
+            return RedirectToAction(Message);
+        }
+        #endregion
+
+
+    }
+}

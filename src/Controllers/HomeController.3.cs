@@ -1,0 +1,8 @@
+using System.Web.Mvc;
+
+namespace bratalix.Controllers
+{
+    public partial class HomeController : Controller
+    {
+    }
+}
