@@ -11,8 +11,6 @@ using System.Data;
 using System.Data.SqlClient;
 using bratalix.Gutils;
 using System.Web.Mvc;
-using Microsoft.AspNet.Identity.Owin;
-using Microsoft.AspNet.Identity;
 using bratalix.Models;
 using System.Configuration;
 using System.Web.Script.Serialization;

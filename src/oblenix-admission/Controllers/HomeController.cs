@@ -3,12 +3,10 @@ using System.Net;
 using System.IO;
 using System.Web.Script.Serialization;
 using paytm;
-using Microsoft.Owin.Security;
 using bratalix.Gutils;
 using System;
 using System.Web;
 using System.Web.Mvc;
-using Microsoft.AspNet.Identity;
 namespace bratalix.Controllers
 {
     public partial class HomeController : Controller

@@ -4,16 +4,11 @@
     using System.Web.Mvc;
     using System.Security.Cryptography;
 
-    using Microsoft.AspNet.Identity;
-    using Microsoft.AspNet.Identity.Owin;
-    using Microsoft.Owin.Security;
 
     using bratalix.Gutils;
-    using bratalix.Gmodels;
     using paytm;
 
 using System.ComponentModel.DataAnnotations;
-using bratalix.Gmodels.SFD;
 using bratalix.Models;
 
     namespace bratalix.Controllers

@@ -1,0 +1,1 @@
+<%@ Application Codebehind="Global.asax.cs" Inherits="bratalix.MvcApplication" Language="C#" %>
