@@ -28,10 +28,14 @@ start_all() {
 
 stop_all() {
     run="$1"
-    [ -f "$run/nginx.pid" ] && nginx -p "$run/" -c "$top/deploy/nginx.conf" -s stop
+    if [ -f "$run/nginx.pid" ]; then
+        nginx -p "$run/" -c "$top/deploy/nginx.conf" -s stop || true
+    fi
     for pidfile in "$run"/*.pid; do
-        [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null
-        rm -f "$pidfile"
+        if [ -f "$pidfile" ]; then
+            kill "$(cat "$pidfile")" 2>/dev/null || true
+            rm -f "$pidfile"
+        fi
     done
     return 0
 }

@@ -86,7 +86,7 @@ namespace bratalix.Controllers
                     }
                     else
                     {
-                        return RedirectToAction("Index", "Application", new { visitorUser = "user" });
+                        return RedirectToAction("Apply", "Home", new { student_id = cid });
 
                     }
 

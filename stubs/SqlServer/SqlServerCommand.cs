@@ -1,9 +1,10 @@
-// Part of the SQL Server stand-in: runs T-SQL text on SQLite after SqlTranslator rewrites it, and runs
+// Part of the SQL Server stand-in: takes SQL Server's own parameter type (SqlParameter) and runs T-SQL text on SQLite after SqlTranslator rewrites it, and runs
 // stored procedures kept in sys_procedures: "SET @out = (expr)" fills an output parameter, and the
 // other statements give the result sets.
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Data.SqlClient;
 using System.Text;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
@@ -13,7 +14,7 @@ namespace SqlServerStandIn
     public sealed class SqlServerCommand : DbCommand
     {
         private SqlServerConnection connection;
-        private readonly SqliteCommand inner = new SqliteCommand();
+        private readonly DbParameterCollection parameters = new SqlCommand().Parameters;
 
         public override string CommandText { get; set; }
         public override int CommandTimeout { get; set; }
@@ -27,7 +28,7 @@ namespace SqlServerStandIn
             set { connection = (SqlServerConnection)value; }
         }
 
-        protected override DbParameterCollection DbParameterCollection { get { return inner.Parameters; } }
+        protected override DbParameterCollection DbParameterCollection { get { return parameters; } }
 
         protected override DbTransaction DbTransaction { get; set; }
 
@@ -41,7 +42,7 @@ namespace SqlServerStandIn
 
         protected override DbParameter CreateDbParameter()
         {
-            return new SqliteParameter();
+            return new SqlParameter();
         }
 
         public override int ExecuteNonQuery()
@@ -74,7 +75,7 @@ namespace SqlServerStandIn
         {
             SqliteCommand command = connection.Inner.CreateCommand();
             command.CommandText = text;
-            foreach (SqliteParameter parameter in inner.Parameters)
+            foreach (DbParameter parameter in parameters)
             {
                 if (parameter.Direction != ParameterDirection.Output && Regex.IsMatch(text, Regex.Escape(parameter.ParameterName) + @"\b", RegexOptions.IgnoreCase))
                 {
@@ -103,7 +104,7 @@ namespace SqlServerStandIn
                 if (assignment.Success)
                 {
                     object value = prepare(SqlTranslator.Translate("select " + assignment.Groups[2].Value)).ExecuteScalar();
-                    ((DbParameter)inner.Parameters[assignment.Groups[1].Value]).Value = value ?? DBNull.Value;
+                    parameters[assignment.Groups[1].Value].Value = value ?? DBNull.Value;
                 }
                 else if (statement.Trim() != "" && !Regex.IsMatch(statement, @"^\s*SET\s+NOCOUNT\b", RegexOptions.IgnoreCase))
                 {

@@ -21,7 +21,7 @@ namespace SqlServerStandIn
 
         public override DbParameter CreateParameter()
         {
-            return new Mono.Data.Sqlite.SqliteParameter();
+            return new System.Data.SqlClient.SqlParameter();
         }
 
         public override DbDataAdapter CreateDataAdapter()
