@@ -1,0 +1,18 @@
+using Microsoft.Data.Sqlite;
+
+namespace Oblenix.Tests;
+
+// Reads the site's database file to check what a job stored.
+public static class Database
+{
+    private static readonly string File = Environment.GetEnvironmentVariable("DB_PATH") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../src/App_Data/oblenix.db");
+
+    public static string Value(string sql)
+    {
+        using var connection = new SqliteConnection("Data Source=" + File + ";Mode=ReadOnly");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        return Convert.ToString(command.ExecuteScalar());
+    }
+}
