@@ -663,7 +663,7 @@ namespace bratalix.Controllers
                 }
                 else
                 {
-                    return RedirectToAction("Apply", new { id = cr.EncryptForQueryString(Convert.ToString(Session["student_id"])) });
+                    return RedirectToAction("Apply", new { student_id = cr.EncryptForQueryString(Convert.ToString(Session["student_id"])) });
                 }
             }
             else

@@ -14,7 +14,6 @@ namespace SqlServerStandIn
             if (!registered)
             {
                 SqliteFunction.RegisterFunction(typeof(GetDate));
-                SqliteFunction.RegisterFunction(typeof(IsNull));
                 SqliteFunction.RegisterFunction(typeof(DateDiff));
                 SqliteFunction.RegisterFunction(typeof(Convert));
                 registered = true;
@@ -41,15 +40,6 @@ namespace SqlServerStandIn
             public override object Invoke(object[] args)
             {
                 return DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            }
-        }
-
-        [SqliteFunction(Name = "isnull", Arguments = 2, FuncType = FunctionType.Scalar)]
-        public class IsNull : SqliteFunction
-        {
-            public override object Invoke(object[] args)
-            {
-                return args[0] == null || args[0] == DBNull.Value ? args[1] : args[0];
             }
         }
 

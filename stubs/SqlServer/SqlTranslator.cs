@@ -1,5 +1,5 @@
 // Part of the SQL Server stand-in: rewrites the T-SQL forms the site sends into SQLite's dialect.
-// getdate(), isnull(), DATEDIFF() and convert() run as functions of their own (SqlFunctions).
+// getdate(), DATEDIFF() and convert() run as functions of their own (SqlFunctions).
 using System.Text.RegularExpressions;
 
 namespace SqlServerStandIn
@@ -12,6 +12,7 @@ namespace SqlServerStandIn
         {
             string result = Regex.Replace(sql, @"\bint\s+IDENTITY\s*\(\s*\d+\s*,\s*\d+\s*\)\s+PRIMARY\s+KEY", "INTEGER PRIMARY KEY AUTOINCREMENT", Options);
             result = Regex.Replace(result, @"\(\s*max\s*\)", "", Options);
+            result = Regex.Replace(result, @"\bisnull\s*\(", "ifnull(", Options);
             result = Regex.Replace(result, @"@@IDENTITY", "last_insert_rowid()", Options);
             result = Regex.Replace(result, @"\bDATEDIFF\s*\(\s*(\w+)\s*,", "DATEDIFF('$1',", Options);
             result = Regex.Replace(result, @"\bconvert\s*\(\s*n?varchar\s*(\(\s*\d+\s*\))?\s*,", "convert('varchar',", Options);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.RegularExpressions;
 
 namespace Oblenix.Tests;
@@ -77,6 +79,75 @@ public class Applicant
             Password = Regex.Match(welcome, "Password: (\\w+)").Groups[1].Value;
         }
         return answer;
+    }
+
+    public static Dictionary<string, string> HiddenFields(string form)
+    {
+        return Regex.Matches(form, "name=[\"']([^\"']+)[\"'] value=[\"']([^\"']*)[\"']").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+    }
+
+    // PayU posts back what the payment form sent, with its status and a hash signed with the SALT.
+    public async Task<string> PayWithPayU(string status = "success", string salt = null)
+    {
+        var sent = HiddenFields(await Browser.Post("/Home/Payment"));
+        var callback = new Dictionary<string, string>
+        {
+            ["mihpayid"] = "4039937", ["mode"] = "CC", ["status"] = status, ["phone"] = Fields["phone"], ["Error"] = "E000",
+            ["bankcode"] = "CC", ["PG_TYPE"] = "HDFCPG", ["bank_ref_num"] = "81234", ["unmappedstatus"] = "captured",
+        };
+        foreach (string field in new[] { "key", "txnid", "amount", "productinfo", "firstname", "email", "udf1", "udf2", "udf3", "udf4" })
+        {
+            callback[field] = sent[field];
+        }
+        salt ??= Fields["typeofnation"] == "nri" ? "intlSalt" : "eCwWELxi";
+        string signed = salt + "|" + status + "|||||||" + string.Join("|", new[] { "udf4", "udf3", "udf2", "udf1", "email", "firstname", "productinfo", "amount", "txnid", "key" }.Select(f => callback[f]));
+        callback["hash"] = Convert.ToHexStringLower(SHA512.HashData(Encoding.UTF8.GetBytes(signed)));
+        return await Browser.Post("/Home/responsepayment", callback.Select(f => (f.Key, f.Value)).ToArray());
+    }
+
+    public static readonly string[] AcademicFields =
+    {
+        "tenthmarktype", "tenthyearofpassing", "tenthmarkper", "tenthmarkcgpa", "twyearofpassing", "twper", "twsclclg", "twelfthappearing",
+        "typeofnation", "nriedu", "nricountry", "twelvpcmpercentage", "pgappearing", "pgyearofappearing", "pgpercentage", "ProspectID"
+    };
+
+    public async Task<string> SaveAcademics()
+    {
+        var fields = AcademicFields.ToDictionary(f => f, f => "");
+        fields["typeofnation"] = Fields["typeofnation"];
+        fields["tenthmarktype"] = "Percentage";
+        fields["tenthmarkper"] = "88.5";
+        fields["tenthyearofpassing"] = Options(await Browser.Get("/Home/bindyear10")).First(o => o.Value == "2016").Value;
+        fields["twelfthappearing"] = "No";
+        fields["twyearofpassing"] = Options(await Browser.Get("/Home/bindyearnew?type=no&minyear=" + (int.Parse(fields["tenthyearofpassing"]) + 2)))[0].Value;
+        fields["twper"] = "91";
+        fields["twelvpcmpercentage"] = "90";
+        fields["twsclclg"] = "City School";
+        fields["nricountry"] = Options(await Browser.Get("/Home/bindnricountrystudy"))[0].Value;
+        fields["pgappearing"] = "no";
+        fields["pgyearofappearing"] = Options(await Browser.Get("/Home/bindyear?type=no"))[0].Value;
+        fields["pgpercentage"] = Fields["study"] == "PG" ? "72" : "";
+        return await Browser.Post("/Home/insertstage2", fields.Select(f => (f.Key, f.Value)).ToArray());
+    }
+
+    public static readonly byte[] Png = Convert.FromHexString("89504e470d0a1a0a0000000d49484452000000010000000108060000001f15c4890000000d49444154789c6360000002000154a24f5d0000000049454e44ae426082");
+
+    public async Task<string> SubmitFinal(byte[] photo)
+    {
+        var form = new MultipartFormDataContent();
+        var fields = new Dictionary<string, string>
+        {
+            ["hdnstudentid"] = Id, ["typeofnation"] = Fields["typeofnation"], ["typeofgender"] = Fields["typeofgender"], ["cid"] = Fields["courseid"],
+            ["caste"] = "3", ["domicile"] = "Yes", ["address1"] = "12 Rajpur Road", ["address2"] = "", ["address3"] = "Dehradun", ["address4"] = "",
+            ["address5"] = "", ["address6"] = "", ["pincode"] = "248001", ["nriaddress"] = "",
+            ["examcity1"] = Options(await Browser.Get("/Home/bindexamcity"))[0].Value, ["examcity2"] = "Delhi",
+        };
+        foreach (var field in fields)
+        {
+            form.Add(new StringContent(field.Value), field.Key);
+        }
+        form.Add(new ByteArrayContent(photo), "photo", "me.png");
+        return await Browser.Post("/apply", form);
     }
 
     public static async Task<Applicant> Register(string nation = "indian", string study = "UG")

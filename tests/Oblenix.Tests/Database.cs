@@ -5,7 +5,7 @@ namespace Oblenix.Tests;
 // Reads the site's database file to check what a job stored.
 public static class Database
 {
-    private static readonly string File = Environment.GetEnvironmentVariable("DB_PATH") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../src/App_Data/oblenix.db");
+    public static readonly string File = Environment.GetEnvironmentVariable("DB_PATH") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../src/App_Data/oblenix.db");
 
     public static string Value(string sql)
     {

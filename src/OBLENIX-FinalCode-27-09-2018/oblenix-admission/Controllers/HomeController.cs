@@ -381,7 +381,7 @@ namespace bratalix.Controllers
                                 dbu.executeQuery(salesStudUpdateQuery);
                             }
 
-                           return RedirectToAction("Apply", new { id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
+                           return RedirectToAction("Apply", new { student_id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
 
                         }
                     }

@@ -292,7 +292,7 @@ namespace bratalix.Controllers
                         {
                             loggerpg.write("///////////////////Payment Log For STUDENT APP NO: " + Request.Form["udf4"].ToString() + "Response :" + rs_msg);
                         }
-                        return RedirectToAction("Apply", new { id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
+                        return RedirectToAction("Apply", new { student_id = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString()) });
                     }
                 }
                 else
