@@ -54,7 +54,7 @@ namespace bratalix.Controllers
                 utr = mail_common(fmail, fromemail1, message1, fromstudent, cc1, "");
                 insert_sms_mail_result(0, 1, utr, Convert.ToInt32(Session["student_id"]).ToString(), Convert.ToString(Session["phone"]), "Thankyoumail");
             }
-            return View(status);
+            return View((object)status);
         }
 
         public ActionResult bindexamcity()
