@@ -19,9 +19,15 @@ public class Applicant
     public Browser Browser { get; } = new Browser();
     public Dictionary<string, string> Fields { get; } = RegistrationFields.ToDictionary(f => f, f => "");
     public string Email => Fields["email"];
-    public string Id => Database.Value("select studid from student_online where email = '" + Email + "'");
+    public string Id => Column("studid");
+    public string Stage => Database.Value("select complete_stage from tb_student_application_support where student_id = " + Id);
     public string AppNo { get; private set; }
     public string Password { get; private set; }
+
+    public string Column(string column)
+    {
+        return Database.Value("select " + column + " from student_online where email = '" + Email + "'");
+    }
 
     public static List<(string Value, string Text)> Options(string html)
     {

@@ -2,16 +2,6 @@ namespace Oblenix.Tests;
 
 public class ApplicationFormTests
 {
-    private static string Student(Applicant applicant, string column)
-    {
-        return Database.Value("select " + column + " from student_online where email = '" + applicant.Email + "'");
-    }
-
-    private static string Stage(Applicant applicant)
-    {
-        return Database.Value("select complete_stage from tb_student_application_support where student_id = " + applicant.Id);
-    }
-
     [Fact]
     public async Task RegistrationDetailsAreSavedAndShownAgain()
     {
@@ -28,8 +18,8 @@ public class ApplicationFormTests
         Assert.Contains("name=\"sfb_schoolname\" value=\"Hill School\"", page);
         Assert.Contains("choose(\"sfb_state\", \"3\")", page);
         Assert.Contains("choose(\"sfb_city\", \"4\")", page);
-        Assert.Equal("Non Exam", Student(applicant, "appcat"));
-        Assert.Equal("non_exam_jee", Student(applicant, "examcat"));
+        Assert.Equal("Non Exam", applicant.Column("appcat"));
+        Assert.Equal("non_exam_jee", applicant.Column("examcat"));
         Assert.Equal("\"error-id not found\"", await new Browser().Post("/Home/updatestage1", ("sfb_schoolname", "x")));
     }
 
@@ -46,11 +36,11 @@ public class ApplicationFormTests
             Assert.Contains("name=\"" + field + "\"", page);
         }
         Assert.Equal("\"true\"", await applicant.SaveAcademics());
-        Assert.Equal("3", Stage(applicant));
-        Assert.Equal(fee, Student(applicant, "amount"));
-        Assert.Equal("2016", Student(applicant, "tenpassyear"));
-        Assert.Equal(study == "PG" ? "72" : "", Student(applicant, "grdmarks"));
-        Assert.Equal("0", Student(applicant, "SF_Flag"));
+        Assert.Equal("3", applicant.Stage);
+        Assert.Equal(fee, applicant.Column("amount"));
+        Assert.Equal("2016", applicant.Column("tenpassyear"));
+        Assert.Equal(study == "PG" ? "72" : "", applicant.Column("grdmarks"));
+        Assert.Equal("0", applicant.Column("SF_Flag"));
         Assert.Contains("Final details", await applicant.Browser.Get("/apply"));
     }
 
@@ -63,9 +53,9 @@ public class ApplicationFormTests
         string page = await applicant.SubmitFinal(Applicant.Png);
         Assert.Equal("/Home/Thankyou", applicant.Browser.Address.AbsolutePath);
         Assert.Contains("<b id=\"appno\">" + applicant.AppNo + "</b>", page);
-        Assert.Equal("4", Stage(applicant));
-        Assert.Equal("Complete", Student(applicant, "fillstatus"));
-        string photo = Student(applicant, "uploadimg");
+        Assert.Equal("4", applicant.Stage);
+        Assert.Equal("Complete", applicant.Column("fillstatus"));
+        string photo = applicant.Column("uploadimg");
         Assert.Equal(applicant.AppNo + "_" + applicant.Fields["firstname"] + ".png", photo);
         Assert.Equal(Applicant.Png, File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(Database.File), "../profileimages", photo)));
     }
@@ -79,7 +69,7 @@ public class ApplicationFormTests
         string page = await applicant.SubmitFinal(new byte[1000001]);
         Assert.Equal("/apply", applicant.Browser.Address.AbsolutePath);
         Assert.Contains("The photo must be smaller than 1 MB.", page);
-        Assert.Equal("3", Stage(applicant));
+        Assert.Equal("3", applicant.Stage);
     }
 
     [Fact]
@@ -96,7 +86,7 @@ public class ApplicationFormTests
         Assert.Contains("B.Tech Computer Science Engineering<br />B.Tech Mechanical Engineering", page);
         Assert.Contains("<th>Address</th><td>12 Rajpur Road, New Delhi, Delhi</td>", page);
         Assert.Contains("<th>Amount</th><td>1500</td>", page);
-        Assert.Contains("<th>Transaction number</th><td>" + Student(applicant, "transactionNo") + "</td>", page);
+        Assert.Contains("<th>Transaction number</th><td>" + applicant.Column("transactionNo") + "</td>", page);
         Assert.Contains("<img src=\"/profileimages/" + applicant.AppNo + "_" + applicant.Fields["firstname"] + ".png\"", page);
     }
 }

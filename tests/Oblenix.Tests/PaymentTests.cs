@@ -5,11 +5,6 @@ namespace Oblenix.Tests;
 
 public class PaymentTests
 {
-    private static string Stage(Applicant applicant)
-    {
-        return Database.Value("select complete_stage from tb_student_application_support where student_id = " + applicant.Id);
-    }
-
     [Fact]
     public async Task PayUFormIsSignedAndItsSuccessCallbackMarksTheApplicantPaid()
     {
@@ -26,8 +21,8 @@ public class PaymentTests
         await applicant.PayWithPayU();
         Assert.Equal("/apply", applicant.Browser.Address.AbsolutePath);
         Assert.StartsWith("?student_id=", applicant.Browser.Address.Query);
-        Assert.Equal("2", Stage(applicant));
-        string transaction = Database.Value("select transactionNo from student_online where email = '" + applicant.Email + "'");
+        Assert.Equal("2", applicant.Stage);
+        string transaction = applicant.Column("transactionNo");
         Assert.Equal(20, transaction.Length);
         string print = await new Browser().Get("/Home/printform" + applicant.Browser.Address.Query);
         Assert.Contains("<th>Transaction number</th><td>" + transaction + "</td>", print);
@@ -44,8 +39,8 @@ public class PaymentTests
         Assert.Equal("/Home/failurepayment", applicant.Browser.Address.AbsolutePath);
         page = await applicant.Browser.Post("/Home/failurepayment", ("status", "failure"));
         Assert.Contains("<b id=\"status\">failure</b>", page);
-        Assert.Equal("failure", Database.Value("select vpcmessage from student_online where email = '" + applicant.Email + "'"));
-        Assert.Equal("1", Stage(applicant));
+        Assert.Equal("failure", applicant.Column("vpcmessage"));
+        Assert.Equal("1", applicant.Stage);
     }
 
     private static (string, string)[] PaytmCallback(Dictionary<string, string> sent, string status)
@@ -71,11 +66,11 @@ public class PaymentTests
         Assert.NotEmpty(sent["CHECKSUMHASH"]);
 
         await applicant.Browser.Post("/Home/responsepaymentpt", PaytmCallback(sent, "TXN_FAILURE"));
-        Assert.Equal("1", Stage(applicant));
+        Assert.Equal("1", applicant.Stage);
         await applicant.Browser.Post("/Home/responsepaymentpt", PaytmCallback(sent, "TXN_SUCCESS"));
         Assert.Equal("/apply", applicant.Browser.Address.AbsolutePath);
-        Assert.Equal("2", Stage(applicant));
-        Assert.Equal("PT" + sent["ORDER_ID"], Database.Value("select transactionNo from student_online where email = '" + applicant.Email + "'"));
+        Assert.Equal("2", applicant.Stage);
+        Assert.Equal("PT" + sent["ORDER_ID"], applicant.Column("transactionNo"));
     }
 
     [Fact]

@@ -13,11 +13,11 @@ public class RegistrationTests
         }
         Assert.Matches("^\\d{4}$", await applicant.Fill("indian", "UG"));
         Assert.Equal("\"true\"", await applicant.Submit());
-        Assert.Equal(Database.Value("select appno from student_online where email = '" + applicant.Email + "'"), applicant.AppNo);
+        Assert.Equal(applicant.Column("appno"), applicant.AppNo);
         Assert.Matches("^\\w{6}$", applicant.Password);
-        Assert.StartsWith("00Q", Database.Value("select SalesForceID from student_online where email = '" + applicant.Email + "'"));
-        Assert.Equal("1", Database.Value("select mobileverify from student_online where email = '" + applicant.Email + "'"));
-        Assert.Equal("1", Database.Value("select complete_stage from tb_student_application_support where student_id = " + applicant.Id));
+        Assert.StartsWith("00Q", applicant.Column("SalesForceID"));
+        Assert.Equal("1", applicant.Column("mobileverify"));
+        Assert.Equal("1", applicant.Stage);
     }
 
     [Fact]
@@ -74,7 +74,7 @@ public class RegistrationTests
         string vL = applicant.Browser.Address.Query.Substring("?student_id=".Length);
         string page = await new Browser().Get("/verifyemail?vL=" + vL);
         Assert.Contains("your email address is verified", page);
-        Assert.Equal("1", Database.Value("select emailverify from student_online where email = '" + applicant.Email + "'"));
+        Assert.Equal("1", applicant.Column("emailverify"));
         var stranger = new Browser();
         await stranger.Get("/verifyemail");
         Assert.Equal("/Login", stranger.Address.AbsolutePath);
