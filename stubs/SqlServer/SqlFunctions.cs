@@ -54,17 +54,11 @@ namespace SqlServerStandIn
                 {
                     return DBNull.Value;
                 }
-                switch (args[0].ToString().ToLowerInvariant())
+                if (args[0].ToString().ToLowerInvariant() != "hh")
                 {
-                    case "hh":
-                    case "hour":
-                        return (long)(end.Value.Date.AddHours(end.Value.Hour) - start.Value.Date.AddHours(start.Value.Hour)).TotalHours;
-                    case "mi":
-                    case "minute":
-                        return (long)(end.Value - start.Value).TotalMinutes;
-                    default:
-                        return (long)(end.Value.Date - start.Value.Date).TotalDays;
+                    throw new NotSupportedException("DATEDIFF takes hh here");
                 }
+                return (long)(end.Value.Date.AddHours(end.Value.Hour) - start.Value.Date.AddHours(start.Value.Hour)).TotalHours;
             }
         }
 
