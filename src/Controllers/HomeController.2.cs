@@ -573,7 +573,7 @@ namespace bratalix.Controllers
                 }
                 string otpnumber = randomNumber.ToString();
                 string smsstrotp = "Thank you for showing interest in OBLENIX Dehradun. Your one time password (OTP) to receive ongoing program related information from OBLENIX Dehradun is " + otpnumber + ", Team OBLENIX";
-                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&" + "username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + phone + "&Text=" + smsstrotp + "&time=&senderid=UPESEN";
+                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&" + "username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + HttpUtility.UrlEncode(phone) + "&Text=" + HttpUtility.UrlEncode(smsstrotp) + "&time=&senderid=UPESEN";
                 try
                 {
                     HttpWebRequest oRequest = (HttpWebRequest)WebRequest.Create(url);
@@ -586,7 +586,7 @@ namespace bratalix.Controllers
                 }
                 catch (Exception e)
                 {
-                    text2str = e.ToString();
+                    text2str = "<ERROR>" + e.ToString();
                 }
                 try
                 {
@@ -596,7 +596,7 @@ namespace bratalix.Controllers
                     string cc1 = "";
                     string emailcontentotp = smsstrotp;
                     string sendemailotp = mail_common(frommailotp, fromemailotp, emailcontentotp, emailTo, fromemailsubjectotp, cc1);
-                    emailsend = true;
+                    emailsend = sendemailotp == "Mail Sent";
                 }
                 catch (Exception)
                 {
@@ -606,7 +606,7 @@ namespace bratalix.Controllers
                     if (emailsend)
                     {
                         Session["userotp"] = otpnumber;
-                        result = "Enter OTP sent to your mobile number or Email ID###" + otpnumber;
+                        result = "Enter OTP sent to your mobile number or Email ID###";
                     }
                     else
                     {
@@ -624,7 +624,7 @@ namespace bratalix.Controllers
                 else
                 {
                     Session["userotp"] = otpnumber;
-                    result = "Enter OTP sent to your mobile number or Email ID###" + otpnumber;
+                    result = "Enter OTP sent to your mobile number or Email ID###";
                 }
                 string queryOTPupdatesms = "insert into tb_1001_sms_otp(otp_message,otp,name,email,mobile,response_message,visible,created_on)values" +
                     "('" + smsstrotp + "','" + otpnumber + "','','','" + EscapeSqlLiteral(phone) + "','" + u.SqlFriendly(text2str.Trim()) + "',1,getdate())";
@@ -632,14 +632,14 @@ namespace bratalix.Controllers
             }
             catch (Exception exc)
             {
-                result = exc.ToString();
+                result = "otp not send###0";
                 errorlog(exc.ToString(), "smsotp", "smsotp", Convert.ToInt32(Session["student_id"]));
                 string fmail = "OBLENIX";
                 string fromemail1 = "enrollments@university.example";
                 string cc1 = "error otp";
                 string message2 = "support@vendor.example";
                 string fromstudent1 = "developer@vendor.example";
-                string sendemailerrormail = mail_common(fmail, fromemail1, result, fromstudent1, cc1, message2);
+                string sendemailerrormail = mail_common(fmail, fromemail1, exc.ToString(), fromstudent1, cc1, message2);
             }
             return Json(result, JsonRequestBehavior.AllowGet);
         }

@@ -154,27 +154,30 @@ namespace bratalix.Controllers
             {
                 string appid = "";
                 string str = "select appnumber from STBL_APPLICATIONFORMSERIES where courseid='" + SqlText(courseid) + "'";
-                DataSet dsString = dbu.executeQuery(str);
-
-                if (dsString != null && dsString.Tables[0].Rows.Count > 0)
+                lock (typeof(HomeController))
                 {
-                    appid = dsString.Tables[0].Rows[0]["appnumber"].ToString();
-                    if (appid != "0" || appid != "")
+                    DataSet dsString = dbu.executeQuery(str);
+
+                    if (dsString != null && dsString.Tables[0].Rows.Count > 0)
                     {
-                        appnumber = Convert.ToInt32(appid) + 1;
+                        appid = dsString.Tables[0].Rows[0]["appnumber"].ToString();
+                        if (appid != "0" && appid != "")
+                        {
+                            appnumber = Convert.ToInt32(appid) + 1;
+                        }
+                        else
+                        {
+                            appnumber = 500000001;
+                        }
 
                         string query = "update STBL_APPLICATIONFORMSERIES set appnumber='" + appnumber + "' where courseid='" + SqlText(courseid) + "'";
                         DataSet dsString1 = dbu.executeQuery(query);
                         if (dsString1 != null)
                         {
                         }
-                    }
-                    else
-                    {
-                        appnumber = 500000001;
-                    }
 
-                    Session["appno"] = appnumber;
+                        Session["appno"] = appnumber;
+                    }
                 }
             }
             catch (Exception es)
@@ -196,7 +199,7 @@ namespace bratalix.Controllers
 
             try
             {
-                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + mobile + "&Text=" + msg + "&time=&senderid=UPESIN";
+                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + HttpUtility.UrlEncode(mobile) + "&Text=" + HttpUtility.UrlEncode(msg) + "&time=&senderid=UPESIN";
 
 
 
@@ -213,7 +216,7 @@ namespace bratalix.Controllers
                 }
                 catch (Exception ex)
                 {
-                    resString = ex.ToString();
+                    resString = "<ERROR>" + ex.ToString();
                 }
                 if (resString.Contains("<ERROR>"))
                 {
@@ -384,7 +387,7 @@ namespace bratalix.Controllers
         public string getLeadIdbyPhone(string phone)
         {
             string leadId = "NA";
-            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/RetrieveLeadByPhoneNumber?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&phone=" + phone;
+            string url = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/RetrieveLeadByPhoneNumber?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&phone=" + HttpUtility.UrlEncode(phone);
             ServicePointManager.Expect100Continue = true;
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             try

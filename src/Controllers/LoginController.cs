@@ -98,7 +98,9 @@ namespace bratalix.Controllers
             }
             catch (Exception ex)
             {
-                
+                Session.Clear();
+                objDBU.executeQuery("insert into tb_1002_error_log(error_msg,error_action,error_type,created_on,student_id)values('" + objUtil.SqlFriendly(ex.ToString()) + "','login','login',getdate(),0)");
+                ViewBag.msglogin = "Something went wrong, please try again.";
             }
 
             return View();
@@ -214,7 +216,7 @@ namespace bratalix.Controllers
             string result = "";
             try
             {
-                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + mobile + "&Text=" + msg + "&time=&senderid=UPESIN";
+                string url = "http://bulkpush.mytoday.com/BulkSms/SingleMsgApi?feedid=YOUR_FEED_ID&username=YOUR_USERNAME&password=YOUR_PASSWORD&To=" + HttpUtility.UrlEncode(mobile) + "&Text=" + HttpUtility.UrlEncode(msg) + "&time=&senderid=UPESIN";
 
 
                 //note: mobile should be defined by country code ex: "91"+mobile;
@@ -237,7 +239,7 @@ namespace bratalix.Controllers
                 }
                 catch (Exception e)
                 {
-                    result = e.ToString();
+                    result = "<ERROR>" + e.ToString();
                 }
 
                 //VALIDATION TO CHECK THE SMS SENT SUCCESSFULLA OR FAILED 

@@ -80,7 +80,7 @@ public class Applicant
         string answer = await Browser.Post("/Home/insertstage1", Fields.Select(f => (f.Key, f.Value)).ToArray());
         if (answer == "\"true\"")
         {
-            string welcome = mailbox.New().Single(m => m.Contains("Subject: OBLENIX | Application Form"));
+            string welcome = mailbox.New().Single(m => m.Contains("Subject: OBLENIX | Application Form") && m.Contains("\nTo: " + Email));
             AppNo = Regex.Match(welcome, "Application Number is :(\\d+)").Groups[1].Value;
             Password = Regex.Match(welcome, "Password: (\\w+)").Groups[1].Value;
         }
@@ -117,7 +117,7 @@ public class Applicant
         "typeofnation", "nriedu", "nricountry", "twelvpcmpercentage", "pgappearing", "pgyearofappearing", "pgpercentage", "ProspectID"
     };
 
-    public async Task<string> SaveAcademics()
+    public async Task<string> SaveAcademics(string school = "City School")
     {
         var fields = AcademicFields.ToDictionary(f => f, f => "");
         fields["typeofnation"] = Fields["typeofnation"];
@@ -128,7 +128,7 @@ public class Applicant
         fields["twyearofpassing"] = Options(await Browser.Get("/Home/bindyearnew?type=no&minyear=" + (int.Parse(fields["tenthyearofpassing"]) + 2)))[0].Value;
         fields["twper"] = "91";
         fields["twelvpcmpercentage"] = "90";
-        fields["twsclclg"] = "City School";
+        fields["twsclclg"] = school;
         fields["nricountry"] = Options(await Browser.Get("/Home/bindnricountrystudy"))[0].Value;
         fields["pgappearing"] = "no";
         fields["pgyearofappearing"] = Options(await Browser.Get("/Home/bindyear?type=no"))[0].Value;
@@ -138,13 +138,13 @@ public class Applicant
 
     public static readonly byte[] Png = Convert.FromHexString("89504e470d0a1a0a0000000d49484452000000010000000108060000001f15c4890000000d49444154789c6360000002000154a24f5d0000000049454e44ae426082");
 
-    public async Task<string> SubmitFinal(byte[] photo)
+    public async Task<string> SubmitFinal(byte[] photo, string address = "12 Rajpur Road")
     {
         var form = new MultipartFormDataContent();
         var fields = new Dictionary<string, string>
         {
             ["hdnstudentid"] = Id, ["typeofnation"] = Fields["typeofnation"], ["typeofgender"] = Fields["typeofgender"], ["cid"] = Fields["courseid"],
-            ["caste"] = "3", ["domicile"] = "Yes", ["address1"] = "12 Rajpur Road", ["address2"] = "", ["address3"] = "Dehradun", ["address4"] = "",
+            ["caste"] = "3", ["domicile"] = "Yes", ["address1"] = address, ["address2"] = "", ["address3"] = "Dehradun", ["address4"] = "",
             ["address5"] = "", ["address6"] = "", ["pincode"] = "248001", ["nriaddress"] = "",
             ["examcity1"] = Options(await Browser.Get("/Home/bindexamcity"))[0].Value, ["examcity2"] = "Delhi",
         };

@@ -61,6 +61,22 @@ public class ApplicationFormTests
     }
 
     [Fact]
+    public async Task QuotesAndAccentsInAcademicAndFinalDetailsReachTheCrm()
+    {
+        string school = "St. Joseph's \"Doon\" School, Dehradūn";
+        var applicant = await Applicant.Register();
+        await applicant.PayWithPayU();
+        Assert.Equal("\"true\"", await applicant.SaveAcademics(school));
+        Assert.Equal("", applicant.Column("SF_Status2"));
+        string address = "12 \"Rose Villa\", Rājpur Road";
+        await applicant.SubmitFinal(Applicant.Png, address);
+        Assert.Equal("4", applicant.Stage);
+        Assert.Equal(address, applicant.Column("address_permanent1"));
+        Assert.Equal("", applicant.Column("SF_Status4"));
+        Assert.Equal("0", applicant.Column("SF_Flag"));
+    }
+
+    [Fact]
     public async Task APhotoOverTheLimitReturnsToTheForm()
     {
         var applicant = await Applicant.Register();

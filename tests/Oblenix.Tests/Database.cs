@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Oblenix.Tests;
 
-// Reads the site's database file to check what a job stored.
+// Reads the site's database file to check what a job stored, and sets up rows a test needs.
 public static class Database
 {
     public static readonly string File = Environment.GetEnvironmentVariable("DB_PATH") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../src/App_Data/oblenix.db");
@@ -14,5 +14,14 @@ public static class Database
         using var command = connection.CreateCommand();
         command.CommandText = sql;
         return Convert.ToString(command.ExecuteScalar());
+    }
+
+    public static void Execute(string sql)
+    {
+        using var connection = new SqliteConnection("Data Source=" + File + ";Mode=ReadWrite");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
     }
 }

@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace Oblenix.Tests;
 
 public class RegistrationTests
@@ -12,12 +14,67 @@ public class RegistrationTests
             Assert.Contains("name=\"" + field + "\"", page);
         }
         Assert.Matches("^\\d{4}$", await applicant.Fill("indian", "UG"));
+        var mailbox = new Mailbox();
+        string answer = await applicant.Browser.Post("/Home/generateotp", ("phone", applicant.Fields["phone"]), ("emailTo", applicant.Email));
+        applicant.Fields["otp"] = Regex.Match(mailbox.To(applicant.Email), "one time password \\(OTP\\) .* is (\\d+),").Groups[1].Value;
+        Assert.StartsWith("\"Enter OTP sent to your mobile number or Email ID", answer);
+        Assert.DoesNotContain(applicant.Fields["otp"], answer);
         Assert.Equal("\"true\"", await applicant.Submit());
         Assert.Equal(applicant.Column("appno"), applicant.AppNo);
         Assert.Matches("^\\w{6}$", applicant.Password);
         Assert.StartsWith("00Q", applicant.Column("SalesForceID"));
         Assert.Equal("1", applicant.Column("mobileverify"));
         Assert.Equal("1", applicant.Stage);
+        Assert.Equal("false", Database.Value("select send_status from tb_1003_sms_email_logs where send_type = 'Thankyousms' and student_id = '" + applicant.Id + "'"));
+    }
+
+    [Fact]
+    public async Task ConcurrentRegistrationsGetTheirOwnIdsAndApplicationNumbers()
+    {
+        var applicants = new List<Applicant>();
+        for (int i = 0; i < 6; i++)
+        {
+            applicants.Add(new Applicant());
+            await applicants[i].Fill("indian", "UG");
+        }
+        string[] answers = await Task.WhenAll(applicants.Select(a => a.Submit()));
+        Assert.All(answers, answer => Assert.Equal("\"true\"", answer));
+        Assert.Equal(6, applicants.Select(a => a.Id).Distinct().Count());
+        Assert.Equal(6, applicants.Select(a => a.AppNo).Distinct().Count());
+    }
+
+    [Fact]
+    public async Task ACourseWhoseSeriesIsZeroStartsAtTheDefaultNumber()
+    {
+        var applicants = new[] { new Applicant(), new Applicant() };
+        foreach (var applicant in applicants)
+        {
+            await applicant.Fill("indian", "UG");
+            applicant.Fields["courseid"] = "2";
+            applicant.Fields["course"] = "BBA";
+        }
+        Database.Execute("update STBL_APPLICATIONFORMSERIES set appnumber = 0 where courseid = 2");
+        try
+        {
+            Assert.Equal("\"true\"", await applicants[0].Submit());
+            Assert.Equal("500000001", applicants[0].AppNo);
+            Assert.Equal("\"true\"", await applicants[1].Submit());
+            Assert.Equal("500000002", applicants[1].AppNo);
+        }
+        finally
+        {
+            Database.Execute("update STBL_APPLICATIONFORMSERIES set appnumber = 221200000 where courseid = 2");
+        }
+    }
+
+    [Fact]
+    public async Task ADateTypedAsDayMonthYearIsRefusedWithoutTheErrorText()
+    {
+        var applicant = new Applicant();
+        await applicant.Fill("indian", "UG");
+        applicant.Fields["dob"] = "03/02/2004";
+        Assert.Equal("\"false\"", await applicant.Submit());
+        Assert.Equal("0", Database.Value("select count(*) from student_online where email = '" + applicant.Email + "'"));
     }
 
     [Fact]

@@ -24,6 +24,35 @@ public class SignInTests
     }
 
     [Fact]
+    public async Task AnotherApplicantsLinkDoesNotOpenTheirApplication()
+    {
+        var applicant = await Applicant.Register();
+        var other = await Applicant.Register();
+        await other.Browser.Post("/Login/Index", ("email", other.Email), ("password", other.Password));
+        string link = other.Browser.Address.PathAndQuery;
+        string page = await applicant.Browser.Get(link);
+        Assert.Equal("/Login", applicant.Browser.Address.AbsolutePath);
+        Assert.DoesNotContain(other.Fields["firstname"], page);
+        Assert.Contains(applicant.Fields["firstname"], await applicant.Browser.Get("/apply"));
+        var stranger = new Browser();
+        await stranger.Get(link);
+        Assert.Equal("/Login", stranger.Address.AbsolutePath);
+        Assert.Contains(other.Fields["firstname"], await other.Browser.Get(link));
+    }
+
+    [Fact]
+    public async Task AnApplicantWithoutApplicationRowsIsToldAndNotSignedIn()
+    {
+        var applicant = await Applicant.Register();
+        Database.Execute("delete from tb_student_application_support where student_id = " + applicant.Id);
+        var browser = new Browser();
+        string page = await browser.Post("/Login/Index", ("email", applicant.Email), ("password", applicant.Password));
+        Assert.Equal("/Login/Index", browser.Address.AbsolutePath);
+        Assert.Contains("Something went wrong, please try again.", page);
+        Assert.Equal("\"error-id not found\"", await browser.Post("/Home/updatestage1", ("sfb_schoolname", "x")));
+    }
+
+    [Fact]
     public async Task StaffSignInDashboardAndLogout()
     {
         var browser = new Browser();

@@ -4,6 +4,7 @@ using System.Web.SessionState;
 using paytm;
 using System.Net;
 using System;
+using System.Web;
 using System.Web.Mvc;
 using System.Data;
 using System.Web.Script.Serialization;
@@ -21,7 +22,7 @@ namespace bratalix.Controllers
         public string getLeadIdbyEmail(string emailid)
         {
             string leadid = "NA";
-            string serverPostPreprocessingURL = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Leads.GetByEmailaddress?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&emailaddress=" + emailid;
+            string serverPostPreprocessingURL = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Leads.GetByEmailaddress?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&emailaddress=" + HttpUtility.UrlEncode(emailid);
 
             System.Net.ServicePointManager.Expect100Continue = true;
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
@@ -166,7 +167,11 @@ namespace bratalix.Controllers
 
                     if (ds != null && ds.Tables[0].Rows.Count > 0)
                     {
+                        if (student_identity != Convert.ToString(Session["student_id"]))
+                        {
 
+                            return RedirectToAction("Index", "Login", new { vL = "s3Wm" });
+                        }
                         
                         Session["stage"] = Convert.ToInt32(ds.Tables[0].Rows[0]["complete_stage"]);
 
@@ -237,11 +242,6 @@ namespace bratalix.Controllers
                                 student_identity = cr.EncryptForQueryString(Convert.ToInt32(Session["student_id"]).ToString())
                             });
 
-                        }
-                        if (student_identity != Session["student_id"].ToString())
-                        {
-
-                            return RedirectToAction("Index", "Login", new { vL = "s3Wm" });
                         }
 
 

@@ -1,6 +1,7 @@
 using System.Data;
 using System.Net;
 using System.IO;
+using System.Text;
 using System.Web.Script.Serialization;
 using paytm;
 using bratalix.Gutils;
@@ -59,19 +60,19 @@ namespace bratalix.Controllers
                         String leadId = getSalesForceId(Convert.ToString(Session["student_id"]));
                         string json = "{\"data\":{";
                         json += "\"id\":\"" + leadId + "\",";
-                        json += "\"Marksin\":\"" + tenthmarktype + "\",";
-                        json += "\"Enteryour10thmarks\":\"" + getdecumalvalue(marks) + "\",";
-                        json += "\"selectyear10\":\"" + tenthyearofpassing + "\",";
-                        json += "\"appearingforexamthisacademicyear12\":\"" + twelfthappearing + "\",";
-                        json += "\"marks12\":\"" + (twelfthappearing == "Yes" ? "0.00" : getdecumalvalue(twper)) + "\",";                        
-                        json += "\"selectyear12\":\"" + twyearofpassing + "\",";
-                        json += "\"PcmPcbPecentage\":\"" + (twelfthappearing == "Yes" ? "0.00" : getdecumalvalue(twelvpcmpercentage)) + "\",";
-                        json += "\"nameofschoolcollege\":\"" + twsclclg + "\",";
+                        json += "\"Marksin\":\"" + HttpUtility.JavaScriptStringEncode(tenthmarktype) + "\",";
+                        json += "\"Enteryour10thmarks\":\"" + HttpUtility.JavaScriptStringEncode(getdecumalvalue(marks)) + "\",";
+                        json += "\"selectyear10\":\"" + HttpUtility.JavaScriptStringEncode(tenthyearofpassing) + "\",";
+                        json += "\"appearingforexamthisacademicyear12\":\"" + HttpUtility.JavaScriptStringEncode(twelfthappearing) + "\",";
+                        json += "\"marks12\":\"" + HttpUtility.JavaScriptStringEncode(twelfthappearing == "Yes" ? "0.00" : getdecumalvalue(twper)) + "\",";                        
+                        json += "\"selectyear12\":\"" + HttpUtility.JavaScriptStringEncode(twyearofpassing) + "\",";
+                        json += "\"PcmPcbPecentage\":\"" + HttpUtility.JavaScriptStringEncode(twelfthappearing == "Yes" ? "0.00" : getdecumalvalue(twelvpcmpercentage)) + "\",";
+                        json += "\"nameofschoolcollege\":\"" + HttpUtility.JavaScriptStringEncode(twsclclg) + "\",";
                         if (getCourseType == "PG")
                         {
-                            json += "\"appearingforexamthisacademicyeargr\":\"" + pgappearing + "\",";
-                            json += "\"selectyeargraduation\":\"" + pgyearofappearing + "\",";
-                            json += "\"GraduationPercentage\":\"" + (pgappearing == "yes" ? "0.00" : getdecumalvalue(pgpercentage)) + "\",";
+                            json += "\"appearingforexamthisacademicyeargr\":\"" + HttpUtility.JavaScriptStringEncode(pgappearing) + "\",";
+                            json += "\"selectyeargraduation\":\"" + HttpUtility.JavaScriptStringEncode(pgyearofappearing) + "\",";
+                            json += "\"GraduationPercentage\":\"" + HttpUtility.JavaScriptStringEncode(pgappearing == "yes" ? "0.00" : getdecumalvalue(pgpercentage)) + "\",";
                         }
                         json += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                         json += "\"Company\":\"OBLENIX\"";
@@ -104,7 +105,7 @@ namespace bratalix.Controllers
                                             request1.Headers.Add("authorization", headerAuthorization);
                                             request1.ContentType = "application/json";
                                             request1.Method = "POST";
-                                            request1.ContentLength = json.Length;
+                                            request1.ContentLength = Encoding.UTF8.GetByteCount(json);
                                             request1.KeepAlive = false;
                                             using (var streamWriter = new StreamWriter(request1.GetRequestStream()))
                                             {
@@ -119,7 +120,7 @@ namespace bratalix.Controllers
                                                 {
                                                     JavaScriptSerializer seruser = new JavaScriptSerializer();
                                                     dynamic deserializedResponse = seruser.Deserialize<object>(resultresults);
-                                                    if (deserializedResponse["id"] != null)
+                                                    if (deserializedResponse.ContainsKey("id") && deserializedResponse["id"] != null)
                                                     {
                                                         if (!string.IsNullOrEmpty(deserializedResponse["id"]))
                                                         {
@@ -143,7 +144,7 @@ namespace bratalix.Controllers
                                         }
                                         catch ( WebException e)
                                         {
-                                            string result = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                                            string result = ReadErrorResponse(e);
                                             ResultMsg += result;
                                             logger.write("//// SalesForce-S2-Request" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result + " /////");
                                         }
@@ -159,7 +160,7 @@ namespace bratalix.Controllers
                         }
                         catch (WebException e)
                         {
-                            string result = new StreamReader(e.Response.GetResponseStream()).ReadToEnd();
+                            string result = ReadErrorResponse(e);
                             ResultMsg += result;
                             logger.write("//// SalesForce-S2-TokenRequest" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result + " /////");
                         }
@@ -191,9 +192,22 @@ namespace bratalix.Controllers
             catch (Exception e)
             {
                 errorlog(e.ToString(), "insertstage2", "form", Convert.ToInt32(Session["student_id"]));
-                Response = e.ToString();
+                Response = "false";
             }
             return Json(Response, JsonRequestBehavior.AllowGet);
+        }
+
+        private static string ReadErrorResponse(WebException e)
+        {
+            if (e.Response == null)
+            {
+                return e.Message;
+            }
+            using (WebResponse response = e.Response)
+            using (StreamReader reader = new StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
         }
     }
 }

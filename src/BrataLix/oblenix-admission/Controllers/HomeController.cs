@@ -118,14 +118,14 @@ namespace bratalix.Controllers
                     #region JsonBody
                     data = "{\"data\":{";
                     data += "\"id\":\"" + SalesForceID + "\",";
-                    data += "\"Citypreference1\":\"" + examcity1 + "\",";
-                    data += "\"Citypreference2\":\"" + examcity2 + "\",";
+                    data += "\"Citypreference1\":\"" + HttpUtility.JavaScriptStringEncode(examcity1) + "\",";
+                    data += "\"Citypreference2\":\"" + HttpUtility.JavaScriptStringEncode(examcity2) + "\",";
                     data += "\"Category\":\"" + getCategoryName(caste) + "\",";
-                    data += "\"Areyoudomicileofuttrakhand\":\"" + domicile + "\",";
-                    data += "\"Houseno\":\"" + address1 + "\",";
-                    data += "\"Careof\":\"" + address2 + "\",";
-                    data += "\"Address\":\"" + address3 + "\",";
-                    data += "\"Pincode\":\"" + pincode + "\",";
+                    data += "\"Areyoudomicileofuttrakhand\":\"" + HttpUtility.JavaScriptStringEncode(domicile) + "\",";
+                    data += "\"Houseno\":\"" + HttpUtility.JavaScriptStringEncode(address1) + "\",";
+                    data += "\"Careof\":\"" + HttpUtility.JavaScriptStringEncode(address2) + "\",";
+                    data += "\"Address\":\"" + HttpUtility.JavaScriptStringEncode(address3) + "\",";
+                    data += "\"Pincode\":\"" + HttpUtility.JavaScriptStringEncode(pincode) + "\",";
                     data += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                     data += "\"Company\":\"OBLENIX\"";
                     data += "}}";
@@ -161,7 +161,7 @@ namespace bratalix.Controllers
                                         SalesForceReq.Headers.Add("authorization", forcetoken);
                                         SalesForceReq.ContentType = "application/json";
                                         SalesForceReq.Method = "POST";
-                                        SalesForceReq.ContentLength = data.Length;
+                                        SalesForceReq.ContentLength = System.Text.Encoding.UTF8.GetByteCount(data);
                                         SalesForceReq.KeepAlive = false;
                                         using (var dataStream = new StreamWriter(SalesForceReq.GetRequestStream()))
                                         {
@@ -176,7 +176,7 @@ namespace bratalix.Controllers
                                             {
                                                 JavaScriptSerializer Salesjs = new JavaScriptSerializer();
                                                 dynamic Salesdssd = Salesjs.Deserialize<object>(SalesForceResult);
-                                                if (Salesdssd["id"] != null)
+                                                if (Salesdssd.ContainsKey("id") && Salesdssd["id"] != null)
                                                 {
                                                     if (!string.IsNullOrEmpty(Salesdssd["id"]))
                                                     {
@@ -201,7 +201,7 @@ namespace bratalix.Controllers
                                     }
                                     catch (WebException es)
                                     {
-                                        var SelesForceStep4Exception = es.Response != null ? new StreamReader(es.Response.GetResponseStream()).ReadToEnd() : es.Message;
+                                        var SelesForceStep4Exception = ReadErrorResponse(es);
                                         SelesForceError += SelesForceStep4Exception;
                                         logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SelesForceStep4Exception + " /////");
                                     }
@@ -216,7 +216,7 @@ namespace bratalix.Controllers
                     }
                     catch (WebException ee)
                     {
-                        var strr = ee.Response != null ? new StreamReader(ee.Response.GetResponseStream()).ReadToEnd() : ee.Message;
+                        var strr = ReadErrorResponse(ee);
                         SelesForceError += strr;
                         logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + strr + " /////");
                     }

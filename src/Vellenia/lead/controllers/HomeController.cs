@@ -59,7 +59,7 @@ using bratalix.Models;
                 catch (Exception err_txt)
                 {
                     errorlog(err_txt.ToString(), "updatestage1", "form", Convert.ToInt32(Session["student_id"]));
-                    response = err_txt.ToString();
+                    response = "false";
                 }
                 return Json(response, JsonRequestBehavior.AllowGet);
             }

@@ -3,6 +3,7 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.Mvc;
@@ -42,7 +43,8 @@ namespace bratalix.Controllers
                 {
                     string exmcat = "";
                     string nonexmcat = "";
-                    string query = "select max(studid) as id  from student_online";
+                    string query = "select isnull(max(studid),0) as id  from student_online";
+                    Monitor.Enter(typeof(HomeController));
                     DataSet ds = dbu.executeQuery(query);
                     if (ds != null && ds.Tables.Count > 0)
                     {
@@ -224,6 +226,7 @@ namespace bratalix.Controllers
 
 
                         DataSet ds2 = dbu.executeQuery(saveab);
+                        Monitor.Exit(typeof(HomeController));
                         if (ds2 != null && ds2.Tables.Count > 0)
                         {
                             Session["courseid"] = courseid;
@@ -288,45 +291,45 @@ namespace bratalix.Controllers
                                     {
 
                                         var tokeninput = "{\"data\":{";
-                                        tokeninput += "\"FirstName\":\"" + firstname + "\",";
-                                        tokeninput += "\"MiddleName\":\"" + middlename + "\",";
-                                        tokeninput += "\"LastName\":\"" + lastname + "\",";
-                                        tokeninput += "\"DOB\":\"" + dob + "\",";
-                                        tokeninput += "\"Gender\":\"" + typeofgender + "\",";
-                                        tokeninput += "\"Email\":\"" + email + "\",";
-                                        tokeninput += "\"MobilePhone\":\"" + phone + "\",";
+                                        tokeninput += "\"FirstName\":\"" + HttpUtility.JavaScriptStringEncode(firstname) + "\",";
+                                        tokeninput += "\"MiddleName\":\"" + HttpUtility.JavaScriptStringEncode(middlename) + "\",";
+                                        tokeninput += "\"LastName\":\"" + HttpUtility.JavaScriptStringEncode(lastname) + "\",";
+                                        tokeninput += "\"DOB\":\"" + HttpUtility.JavaScriptStringEncode(dob) + "\",";
+                                        tokeninput += "\"Gender\":\"" + HttpUtility.JavaScriptStringEncode(typeofgender) + "\",";
+                                        tokeninput += "\"Email\":\"" + HttpUtility.JavaScriptStringEncode(email) + "\",";
+                                        tokeninput += "\"MobilePhone\":\"" + HttpUtility.JavaScriptStringEncode(phone) + "\",";
                                         tokeninput += "\"ResidentType\":\"" + (typeofnation == "indian" ? "Indian Resident" : "NRI/ International Student") + "\",";
                                         tokeninput += "\"Country\":\"" + getCountryName(country) + "\",";
                                         tokeninput += "\"State\":\"" + (typeofnation == "indian" ? getStateName(state) : "") + "\",";
-                                        tokeninput += "\"IndiaCity\":\"" + (typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
-                                        tokeninput += "\"City\":\"" + (typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
+                                        tokeninput += "\"IndiaCity\":\"" + HttpUtility.JavaScriptStringEncode(typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
+                                        tokeninput += "\"City\":\"" + HttpUtility.JavaScriptStringEncode(typeofnation == "indian" ? getCityName(indiancity) : nricity) + "\",";
                                         tokeninput += "\"CourseType\":\"" + (study == "UG" ? "Under Graduate" : "Post Graduate") + "\",";
                                         tokeninput += "\"SelectCourse\":\"" + getcoursename(courseid) + "\",";
                                         tokeninput += "\"Stream\":\"" + "" + "\",";
-                                        tokeninput += "\"HDYKUPES\":\"" + source + "\",";
-                                        tokeninput += "\"SelectCoaching\":\"" + (coachinginstitute == "0" ? "" : coachinginstitute) + "\",";
+                                        tokeninput += "\"HDYKUPES\":\"" + HttpUtility.JavaScriptStringEncode(source) + "\",";
+                                        tokeninput += "\"SelectCoaching\":\"" + HttpUtility.JavaScriptStringEncode(coachinginstitute == "0" ? "" : coachinginstitute) + "\",";
                                         tokeninput += "\"ModeOfApplication\":\"" + getModeOfApplicationName(applicationmade) + "\",";
-                                        tokeninput += "\"EnterScore\":\"" + (jeescore == "" ? "0.00" : getdecumalvalue(jeescore)) + "\",";
+                                        tokeninput += "\"EnterScore\":\"" + HttpUtility.JavaScriptStringEncode(jeescore == "" ? "0.00" : getdecumalvalue(jeescore)) + "\",";
                                         tokeninput += "\"Status\":\"" + "ANP- Verified" + "\",";
                                         tokeninput += "\"DataSource\":\"" + mediumValue + "\",";
-                                        tokeninput += "\"Source\":\"" + utm_source + "\",";
-                                        tokeninput += "\"SubSource\":\"" + (sourceValue) + "\",";
-                                        tokeninput += "\"ApplingYear\":\"" + Applying_year + "\",";
+                                        tokeninput += "\"Source\":\"" + HttpUtility.JavaScriptStringEncode(utm_source) + "\",";
+                                        tokeninput += "\"SubSource\":\"" + HttpUtility.JavaScriptStringEncode(sourceValue) + "\",";
+                                        tokeninput += "\"ApplingYear\":\"" + HttpUtility.JavaScriptStringEncode(Applying_year) + "\",";
                                         tokeninput += "\"ApplicationNo\":\"" + appno + "\",";
-                                        tokeninput += "\"AgentCode\":\"" + (Bcode) + "\",";
+                                        tokeninput += "\"AgentCode\":\"" + HttpUtility.JavaScriptStringEncode(Bcode) + "\",";
                                         tokeninput += "\"PrefferSpecialization\":\"" + cstring + "\",";
-                                        tokeninput += "\"schoolcity\":\"" + nrischoolcity + "\",";
-                                        tokeninput += "\"SourceMedium\":\"" + utm_medium + "\",";
-                                        tokeninput += "\"SourceCampaign\":\"" + utm_campaign + "\",";
+                                        tokeninput += "\"schoolcity\":\"" + HttpUtility.JavaScriptStringEncode(nrischoolcity) + "\",";
+                                        tokeninput += "\"SourceMedium\":\"" + HttpUtility.JavaScriptStringEncode(utm_medium) + "\",";
+                                        tokeninput += "\"SourceCampaign\":\"" + HttpUtility.JavaScriptStringEncode(utm_campaign) + "\",";
                                         tokeninput += "\"csid\":\"" + Convert.ToString(getprogramCSCode(prgram1)) + "\",";
-                                        tokeninput += "\"SourceTerm\":\"" + term + "\",";
-                                        tokeninput += "\"device\":\"" + device + "\",";
-                                        tokeninput += "\"creative\":\"" + creative + "\",";
-                                        tokeninput += "\"loc_physical_ms\":\"" + loc_physical_ms + "\",";
-                                        tokeninput += "\"adgroup\":\"" + adgroup + "\",";
-                                        tokeninput += "\"placement\":\"" + placement + "\",";
-                                        tokeninput += "\"target\":\"" + target + "\",";
-                                        tokeninput += "\"gclid\":\"" + gclid + "\",";
+                                        tokeninput += "\"SourceTerm\":\"" + HttpUtility.JavaScriptStringEncode(term) + "\",";
+                                        tokeninput += "\"device\":\"" + HttpUtility.JavaScriptStringEncode(device) + "\",";
+                                        tokeninput += "\"creative\":\"" + HttpUtility.JavaScriptStringEncode(creative) + "\",";
+                                        tokeninput += "\"loc_physical_ms\":\"" + HttpUtility.JavaScriptStringEncode(loc_physical_ms) + "\",";
+                                        tokeninput += "\"adgroup\":\"" + HttpUtility.JavaScriptStringEncode(adgroup) + "\",";
+                                        tokeninput += "\"placement\":\"" + HttpUtility.JavaScriptStringEncode(placement) + "\",";
+                                        tokeninput += "\"target\":\"" + HttpUtility.JavaScriptStringEncode(target) + "\",";
+                                        tokeninput += "\"gclid\":\"" + HttpUtility.JavaScriptStringEncode(gclid) + "\",";
                                         tokeninput += "\"Company\":\"OBLENIX\"";
                                         tokeninput += "}}";
 
@@ -387,7 +390,7 @@ namespace bratalix.Controllers
                                                                     // Deserialize the JSON string into a dynamic object
                                                                     dynamic getdata2 = serializer2.Deserialize<object>(result3);
 
-                                                                    if (getdata2["id"] != null)
+                                                                    if (getdata2.ContainsKey("id") && getdata2["id"] != null)
                                                                     {
                                                                         if (string.IsNullOrEmpty(getdata2["id"]) != true)
                                                                         {
@@ -415,7 +418,7 @@ namespace bratalix.Controllers
 
                                                             try
                                                             {
-                                                                var httpResponse = new StreamReader(webex.Response.GetResponseStream()).ReadToEnd();
+                                                                var httpResponse = ReadErrorResponse(webex);
 
                                                                 sf_status += httpResponse;
 
@@ -446,7 +449,7 @@ namespace bratalix.Controllers
                                         {
                                             try
                                             {
-                                                var httpResponse2 = new StreamReader(webex2.Response.GetResponseStream()).ReadToEnd();
+                                                var httpResponse2 = ReadErrorResponse(webex2);
 
                                                 sf_status += httpResponse2;
 
@@ -545,7 +548,14 @@ namespace bratalix.Controllers
             catch (Exception ex)
             {
                 errorlog(ex.ToString(), "insertstage1", "form", Convert.ToInt32(Session["student_id"]));
-                result = ex.ToString();
+                result = "false";
+            }
+            finally
+            {
+                if (Monitor.IsEntered(typeof(HomeController)))
+                {
+                    Monitor.Exit(typeof(HomeController));
+                }
             }
             return Json(result, JsonRequestBehavior.AllowGet);
 
