@@ -1,5 +1,6 @@
 // Stand-in for Paytm's checksum library (paytm.dll), which no package registry serves:
-// a keyed hash (HMAC-SHA256) of the parameters sorted by name, so the site can sign its Paytm forms.
+// a keyed hash (HMAC-SHA256) of the parameters sorted by name, so the site can sign its Paytm forms
+// and check the checksum that comes back with Paytm's answer.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -17,6 +18,11 @@ namespace paytm
             {
                 return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(text)));
             }
+        }
+
+        public static bool verifyCheckSum(string key, Dictionary<string, string> parameters, string checksum)
+        {
+            return generateCheckSum(key, parameters) == checksum;
         }
     }
 }

@@ -29,6 +29,35 @@ public class PaymentTests
     }
 
     [Fact]
+    public async Task PayUFormsStartedTogetherGetTheirOwnTransactionsAndShowPostedValuesEncoded()
+    {
+        var applicants = new[] { await Applicant.Register(), await Applicant.Register() };
+        string[] forms = await Task.WhenAll(applicants.Select(a => a.Browser.Post("/Home/Payment")));
+        Assert.NotEqual(Applicant.HiddenFields(forms[0])["txnid"], Applicant.HiddenFields(forms[1])["txnid"]);
+        string form = await applicants[0].Browser.Post("/Home/Payment", ("txnid", "TX\"42"));
+        Assert.Contains("name=\"txnid\" value=\"TX&quot;42\"", form);
+    }
+
+    [Fact]
+    public async Task AnIndianResidentSchooledAbroadPaysTheInternationalFee()
+    {
+        var applicant = await Applicant.Register("nri");
+        Assert.Equal("\"true\"", await applicant.Browser.Post("/Home/updatestage1",
+            ("sfb_typeofnat", "indian"), ("sfb_country", "111"), ("sfb_state", "3"), ("sfb_city", "4"), ("sfb_nricity", ""),
+            ("sfb_sourcetext", "Internet"), ("sfb_coachingcentre", "0"), ("sfb_othercoachingcentre", ""), ("radapplicationmade", "exam"),
+            ("hdnjeescore_sfb", ""), ("sfb_nrischoolcity", "Dubai"), ("sfb_countryschool", "229"), ("sfb_otherschoolcountry", ""), ("sfb_schoolname", "Dubai School")));
+        await applicant.Browser.Post("/Login/Index", ("email", applicant.Email), ("password", applicant.Password));
+        Assert.Equal("100", Applicant.HiddenFields(await applicant.Browser.Post("/Home/PaymentPT"))["TXN_AMOUNT"]);
+        var payu = Applicant.HiddenFields(await applicant.Browser.Post("/Home/Payment"));
+        Assert.Equal("100", payu["amount"]);
+        Assert.Equal("intlKey", payu["key"]);
+        await applicant.PayWithPayU(salt: "intlSalt");
+        applicant.Fields["typeofnation"] = "indian";
+        Assert.Equal("\"true\"", await applicant.SaveAcademics());
+        Assert.Equal("100", applicant.Column("amount"));
+    }
+
+    [Fact]
     public async Task FailedPayUPaymentsEndOnTheFailurePage()
     {
         var applicant = await Applicant.Register();
@@ -43,14 +72,18 @@ public class PaymentTests
         Assert.Equal("1", applicant.Stage);
     }
 
-    private static (string, string)[] PaytmCallback(Dictionary<string, string> sent, string status)
+    // Paytm posts back the transaction's fields with a checksum of them, signed with the merchant key.
+    private static (string, string)[] PaytmCallback(Dictionary<string, string> sent, string status, string key = "TestPaytmMerchantKey")
     {
-        return new[]
+        var fields = new List<(string, string)>
         {
             ("MID", sent["MID"]), ("ORDERID", sent["ORDER_ID"]), ("STATUS", status), ("TXNID", "PT" + sent["ORDER_ID"]), ("TXNAMOUNT", sent["TXN_AMOUNT"]),
             ("PAYMENTMODE", "UPI"), ("CURRENCY", "INR"), ("TXNDATE", "2026-12-10 10:00:00"), ("RESPCODE", "01"), ("RESPMSG", status),
-            ("GATEWAYNAME", "ICICI"), ("BANKTXNID", "777"), ("BANKNAME", "ICICI"), ("CHECKSUMHASH", sent["CHECKSUMHASH"]), ("MERC_UNQ_REF", sent["MERC_UNQ_REF"]),
+            ("GATEWAYNAME", "ICICI"), ("BANKTXNID", "777"), ("BANKNAME", "ICICI"), ("MERC_UNQ_REF", sent["MERC_UNQ_REF"]),
         };
+        string signed = string.Join("|", fields.OrderBy(f => f.Item1, StringComparer.Ordinal).Select(f => f.Item2));
+        fields.Add(("CHECKSUMHASH", Convert.ToBase64String(HMACSHA256.HashData(Encoding.UTF8.GetBytes(key), Encoding.UTF8.GetBytes(signed)))));
+        return fields.ToArray();
     }
 
     [Fact]
@@ -66,6 +99,10 @@ public class PaymentTests
         Assert.NotEmpty(sent["CHECKSUMHASH"]);
 
         await applicant.Browser.Post("/Home/responsepaymentpt", PaytmCallback(sent, "TXN_FAILURE"));
+        Assert.Equal("/Home/failurepayment", applicant.Browser.Address.AbsolutePath);
+        Assert.Equal("1", applicant.Stage);
+        await applicant.Browser.Post("/Home/responsepaymentpt", PaytmCallback(sent, "TXN_SUCCESS", "another-key"));
+        Assert.Equal("/Home/failurepayment", applicant.Browser.Address.AbsolutePath);
         Assert.Equal("1", applicant.Stage);
         await applicant.Browser.Post("/Home/responsepaymentpt", PaytmCallback(sent, "TXN_SUCCESS"));
         Assert.Equal("/apply", applicant.Browser.Address.AbsolutePath);

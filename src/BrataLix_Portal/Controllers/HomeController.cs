@@ -25,8 +25,7 @@ namespace bratalix.Controllers
             string serverPostPreprocessingURL = "https://api-in21.leadsquared.com/v2/LeadManagement.svc/Leads.GetByEmailaddress?accessKey=YOUR_ACCESS_KEY&secretKey=YOUR_SECRET_KEY&emailaddress=" + HttpUtility.UrlEncode(emailid);
 
             System.Net.ServicePointManager.Expect100Continue = true;
-            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3
-                                                   | SecurityProtocolType.Tls
+            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls
                                                    | SecurityProtocolType.Tls11
                                                    | SecurityProtocolType.Tls12;
 

@@ -77,7 +77,7 @@ namespace bratalix.Controllers
 
                         intpaymentamount = checkpaymentamount("inr");
                     }
-                    else if (Session["typeofnation"].ToString() == "nri")
+                    else if (Session["typeofnation"].ToString() == "nri" || Session["sfb_schoolcountry"].ToString() != "111")
                     {
                         intpaymentamount = checkpaymentamount("usd");
                     }
@@ -191,8 +191,7 @@ namespace bratalix.Controllers
                     string hash_string = string.Empty;
                     if (string.IsNullOrEmpty(Request.Form["txnid"])) // Generating txnid
                     {
-                        Random rnd = new Random();
-                        string strHash = Generatehash512(rnd.ToString() + DateTime.Now);
+                        string strHash = Generatehash512(Guid.NewGuid().ToString() + DateTime.Now);
                         txnid = strHash.ToString().Substring(0, 20);
                     }
                     else
@@ -356,7 +355,7 @@ namespace bratalix.Controllers
             foreach (string key in parameters.Keys)
             {
                 strform1 += "<input type='hidden' name='" + key +
-                                    "' value='" + parameters[key] + "'>";
+                                    "' value='" + HttpUtility.HtmlEncode(parameters[key]) + "'>";
             }
             strform1 += "<input type='hidden' name='CHECKSUMHASH' value='" + checkSum + "'>";
             strform1 += "</tbody>";
@@ -382,7 +381,7 @@ namespace bratalix.Controllers
             foreach (DictionaryEntry key in data)//POST form is prepared by looping through the hashtable
             {
                 strForm.Append("<input type=\"hidden\" name=\"" + key.Key +
-                               "\" value=\"" + key.Value + "\">");
+                               "\" value=\"" + HttpUtility.HtmlEncode(key.Value) + "\">");
             }
             strForm.Append("</form>");
             StringBuilder strFormValidatingScript = new StringBuilder();

@@ -59,7 +59,7 @@ namespace bratalix.Controllers
                 if (diffhours == -1 || diffhours >= 1)
                 {   //convert INR to $
                     ServicePointManager.Expect100Continue = true;
-                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                     HttpWebRequest request1 = (HttpWebRequest)WebRequest.Create("https://openexchangerates.org/api/latest.json?app_id=YOUR_APP_ID");
 

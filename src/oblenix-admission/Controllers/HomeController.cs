@@ -42,7 +42,7 @@ namespace bratalix.Controllers
                             {
                                 amount = checkpaymentamount("inr");
                             }
-                            else if (typeofnation == "nri")
+                            else if (typeofnation == "nri" || Session["sfb_schoolcountry"].ToString() != "111")
                             {
                                 amount = checkpaymentamount("usd");
                             }
@@ -51,7 +51,7 @@ namespace bratalix.Controllers
                         twper = twper.Replace("%", "");
                         pgpercentage = pgpercentage.Replace("%", "");
                         ServicePointManager.Expect100Continue = true;
-                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                        ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                         string leadFirstName = Session["fname"].ToString();
                         string leadEmail = Session["email"].ToString();
                         String ResultMsg = "";

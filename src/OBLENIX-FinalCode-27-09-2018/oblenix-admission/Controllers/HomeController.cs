@@ -87,7 +87,7 @@ namespace bratalix.Controllers
             {
                 CHECKSUMHASH = Request.Form["CHECKSUMHASH"].ToString();
             }
-            string returnUrl = "";
+            string returnUrl = "failurepayment";
 
             string responseData = string.Empty;
             string inputData = "";
@@ -124,6 +124,15 @@ namespace bratalix.Controllers
             string newChecksum = CheckSum.generateCheckSum(merchantKey, parameters);
 
             parameters.Add("CHECKSUMHASH", newChecksum);
+
+            Dictionary<String, String> postedParameters = new Dictionary<String, String>();
+            foreach (string key in Request.Form.Keys)
+            {
+                if (key != "CHECKSUMHASH")
+                {
+                    postedParameters.Add(key, Request.Form[key]);
+                }
+            }
 
             var parametersJson = (new JavaScriptSerializer().Serialize(parameters));
             string statusUrl = ConfigurationManager.AppSettings["RESP_URL_PTM"] + "?" + "JsonData=";
@@ -177,7 +186,7 @@ namespace bratalix.Controllers
 
             catch (Exception ex)
             {
-                Response.Write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
+                loggerpgpt.write("catch message : " + ex.Message.ToString() + ex.StackTrace.ToString());
             }
 
 
@@ -193,7 +202,7 @@ namespace bratalix.Controllers
                 catch (Exception ex)
                 { }
 
-                if (STATUS== "TXN_SUCCESS")
+                if (STATUS== "TXN_SUCCESS" && CheckSum.verifyCheckSum(merchantKey, postedParameters, CHECKSUMHASH))
                 {
 
                     var refcode = ORDERID.Remove(ORDERID.Length - 4);
@@ -236,7 +245,7 @@ namespace bratalix.Controllers
                                 var appno = Studdata.Tables[0].Rows[0]["appno"].ToString();
                                 var salesForceLeadId = Studdata.Tables[0].Rows[0]["crmleadguid"].ToString();
                                 ServicePointManager.Expect100Continue = true;
-                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
 
                                 if (Session["ProspectID"] != null)
                                 {
@@ -339,7 +348,7 @@ namespace bratalix.Controllers
                                                 }
                                                 catch (WebException ex)
                                                 {
-                                                    var errorResponse = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                                    var errorResponse = ReadErrorResponse(ex);
                                                     x += errorResponse;
                                                     logger.write("//// SalesForce-S3-Paytm-Request" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                                 }
@@ -359,9 +368,9 @@ namespace bratalix.Controllers
                                 }
                                 catch (WebException ex)
                                 {
-                                    var errorResponse = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                    var errorResponse = ReadErrorResponse(ex);
                                     x += errorResponse;
-                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + SalesForceStudName + " - " + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
+                                    logger.write("//// SalesForce-S3-Paytm-TokenRequest" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                 }
                                 if (!string.IsNullOrEmpty(x))
                                 {

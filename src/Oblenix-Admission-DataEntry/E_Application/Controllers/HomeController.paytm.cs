@@ -165,7 +165,7 @@ namespace bratalix.Controllers
                             string ApplicationNumber = (ds123.Tables[0].Rows[0]["appno"]).ToString();
                             string crmLeadGUID = (ds123.Tables[0].Rows[0]["crmleadguid"]).ToString();
                             System.Net.ServicePointManager.Expect100Continue = true;
-                            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                             if (Session["ProspectID"] != null)
                             {
                                 crmLeadGUID = Session["ProspectID"].ToString();
@@ -252,7 +252,7 @@ namespace bratalix.Controllers
                                             }
                                             catch (WebException ex)
                                             {
-                                                string result3 = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                                string result3 = ReadErrorResponse(ex);
                                                 Sflag = Sflag + result3;
                                                 logger.write("//// SalesForce-S3-PayU-Request" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result3 + " /////");
                                             }
@@ -266,7 +266,7 @@ namespace bratalix.Controllers
                             }
                             catch (WebException ex)
                             {
-                                string result2 = new StreamReader(ex.Response.GetResponseStream()).ReadToEnd();
+                                string result2 = ReadErrorResponse(ex);
                                 Sflag = Sflag + result2;
                                 logger.write("//// SalesForce-S3-PayU-TokenRequest" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result2 + " /////");
                             }
