@@ -9,6 +9,7 @@ namespace bratalix.Gutils
     public class DBUtils
     {
         private static ConnectionStringSettings setting = ConfigurationManager.ConnectionStrings["DefaultConnection"];
+        private static Logger logger = new Logger(ConfigurationManager.AppSettings["dblogfilepath"]);
 
         private DbCommand createCommand(string text)
         {
@@ -37,8 +38,9 @@ namespace bratalix.Gutils
             {
                 return fill(createCommand(sql));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.write("executeQuery failed: " + ex.ToString());
                 return null;
             }
         }
@@ -68,8 +70,9 @@ namespace bratalix.Gutils
                 }
                 return ds;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                logger.write("executeSP " + name + " failed: " + ex.ToString());
                 return null;
             }
         }
