@@ -67,22 +67,14 @@ public class RegistrationTests
         }
     }
 
-    [Fact]
-    public async Task ADateTypedAsDayMonthYearIsRefusedWithoutTheErrorText()
-    {
-        var applicant = new Applicant();
-        await applicant.Fill("indian", "UG");
-        applicant.Fields["dob"] = "03/02/2004";
-        Assert.Equal("\"false\"", await applicant.Submit());
-        Assert.Equal("0", Database.Value("select count(*) from student_online where email = '" + applicant.Email + "'"));
-    }
-
-    [Fact]
-    public async Task RegistrationWithoutFirstNameIsRefused()
+    [Theory]
+    [InlineData("firstname", "")]
+    [InlineData("dob", "03/02/2004")]
+    public async Task RegistrationWithoutFirstNameOrWithADateItCannotReadIsRefused(string field, string value)
     {
         var applicant = new Applicant();
         await applicant.Fill("nri", "PG");
-        applicant.Fields["firstname"] = "";
+        applicant.Fields[field] = value;
         Assert.Equal("\"false\"", await applicant.Submit());
         Assert.Equal("0", Database.Value("select count(*) from student_online where email = '" + applicant.Email + "'"));
     }
