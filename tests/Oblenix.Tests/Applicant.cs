@@ -22,6 +22,7 @@ public class Applicant
     public string Id => Column("studid");
     public string Stage => Database.Value("select complete_stage from tb_student_application_support where student_id = " + Id);
     public string AppNo { get; private set; }
+    public string OtpAnswer { get; private set; }
     public string Password { get; private set; }
 
     public string Column(string column)
@@ -69,7 +70,7 @@ public class Applicant
         Fields["coachinginstitute"] = "0";
         Fields["applicationmade"] = "exam";
         var mailbox = new Mailbox();
-        await Browser.Post("/Home/generateotp", ("phone", Fields["phone"]), ("emailTo", Email));
+        OtpAnswer = await Browser.Post("/Home/generateotp", ("phone", Fields["phone"]), ("emailTo", Email));
         Fields["otp"] = Regex.Match(mailbox.To(Email), "one time password \\(OTP\\) .* is (\\d+),").Groups[1].Value;
         return Fields["otp"];
     }

@@ -1,5 +1,3 @@
-using System.Text.RegularExpressions;
-
 namespace Oblenix.Tests;
 
 public class RegistrationTests
@@ -14,11 +12,8 @@ public class RegistrationTests
             Assert.Contains("name=\"" + field + "\"", page);
         }
         Assert.Matches("^\\d{4}$", await applicant.Fill("indian", "UG"));
-        var mailbox = new Mailbox();
-        string answer = await applicant.Browser.Post("/Home/generateotp", ("phone", applicant.Fields["phone"]), ("emailTo", applicant.Email));
-        applicant.Fields["otp"] = Regex.Match(mailbox.To(applicant.Email), "one time password \\(OTP\\) .* is (\\d+),").Groups[1].Value;
-        Assert.StartsWith("\"Enter OTP sent to your mobile number or Email ID", answer);
-        Assert.DoesNotContain(applicant.Fields["otp"], answer);
+        Assert.StartsWith("\"Enter OTP sent to your mobile number or Email ID", applicant.OtpAnswer);
+        Assert.DoesNotContain(applicant.Fields["otp"], applicant.OtpAnswer);
         Assert.Equal("\"true\"", await applicant.Submit());
         Assert.Equal(applicant.Column("appno"), applicant.AppNo);
         Assert.Matches("^\\w{6}$", applicant.Password);
