@@ -1,8 +1,0 @@
-using System.Web.Mvc;
-
-namespace bratalix.Controllers
-{
-    public partial class HomeController : Controller
-    {
-    }
-}
