@@ -17,10 +17,10 @@ namespace bratalix.Controllers
         {
             string rs_msg = "";
             string redirectAction = "";
-            String victim_name = "OBLENIX";
-            String victim_email_id = "enrollments@university.example";
+            String fromname = "OBLENIX";
+            String fromaddress = "enrollments@university.example";
             string cc = "";
-            string rs2 = "";
+            string mailbody = "";
             String email = "developer@vendor.example";
 
             String SALT = ConfigurationManager.AppSettings["SALT"];
@@ -97,7 +97,7 @@ namespace bratalix.Controllers
                     if (hash != Request.Form["hash"])
                     {
                         rs_msg = "Hash value did not matched";
-                        rs2 = rs_msg;
+                        mailbody = rs_msg;
                         cc = rs_msg;
                         redirectAction = "failurepayment";
                         return RedirectToAction(redirectAction);
@@ -112,7 +112,7 @@ namespace bratalix.Controllers
                 {
                     rs_msg = Request.Form["status"].ToString();
                     errorlog(rs_msg, "responsepayment", "payment", Convert.ToInt32(Request.Form["udf4"]));
-                    rs2 = rs_msg + "///////// APP NO /////// :" + Request.Form["udf4"].ToString();
+                    mailbody = rs_msg + "///////// APP NO /////// :" + Request.Form["udf4"].ToString();
                     cc = rs_msg;
                     redirectAction = "failurepayment";
                     return RedirectToAction(redirectAction);
@@ -164,15 +164,15 @@ namespace bratalix.Controllers
                             string contactNumber = (ds123.Tables[0].Rows[0]["mobile"]).ToString();
                             string ApplicationNumber = (ds123.Tables[0].Rows[0]["appno"]).ToString();
                             string crmLeadGUID = (ds123.Tables[0].Rows[0]["crmleadguid"]).ToString();
-                            System.Net.ServicePointManager.Expect100Continue = true;
-                            System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                            ServicePointManager.Expect100Continue = true;
+                            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
                             if (Session["ProspectID"] != null)
                             {
                                 crmLeadGUID = Session["ProspectID"].ToString();
                             }
 
                             string name = ApplicantName;
-                            string Sflag = string.Empty;
+                            string salesForceError = string.Empty;
                             int flag = 0;
                             string SalesforceactionId = getSalesForceId(Convert.ToString(Session["student_id"]));
                             string data = "{\"data\":{";
@@ -239,13 +239,13 @@ namespace bratalix.Controllers
                                                         else
                                                         {
                                                             string message = Convert.ToString(obj1["message"]);
-                                                            Sflag = Sflag + message;
+                                                            salesForceError = salesForceError + message;
                                                             logger.write("//// SalesForce-S1:-" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + message + " /////");
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        Sflag = Sflag + System.Convert.ToString(result1);
+                                                        salesForceError = salesForceError + Convert.ToString(result1);
                                                     }
                                                     logger.write("//// SalesForce-S2-PayU-" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + result1);
                                                 }
@@ -253,7 +253,7 @@ namespace bratalix.Controllers
                                             catch (WebException ex)
                                             {
                                                 string result3 = ReadErrorResponse(ex);
-                                                Sflag = Sflag + result3;
+                                                salesForceError = salesForceError + result3;
                                                 logger.write("//// SalesForce-S3-PayU-Request" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result3 + " /////");
                                             }
                                         }
@@ -267,17 +267,17 @@ namespace bratalix.Controllers
                             catch (WebException ex)
                             {
                                 string result2 = ReadErrorResponse(ex);
-                                Sflag = Sflag + result2;
+                                salesForceError = salesForceError + result2;
                                 logger.write("//// SalesForce-S3-PayU-TokenRequest" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result2 + " /////");
                             }
 
-                            if (!string.IsNullOrEmpty(Sflag))
+                            if (!string.IsNullOrEmpty(salesForceError))
                             {
                                 flag = 1;
                             }
                             else
                             {
-                                int cnt = getSalesForceException((Convert.ToString(Session["student_id"])));
+                                int cnt = getSalesForceException(Convert.ToString(Session["student_id"]));
 
                                 if (cnt > 0)
                                 {
@@ -285,7 +285,7 @@ namespace bratalix.Controllers
                                 }
                             }
                             string strQry = "";
-                            strQry = "update student_online set SF_Status3='" + u.CleanQueryString(Sflag) + "',SF_Flag=" + flag + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+                            strQry = "update student_online set SF_Status3='" + u.CleanQueryString(salesForceError) + "',SF_Flag=" + flag + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
                             dbu.executeQuery(strQry);
                         }
                         else
@@ -299,7 +299,7 @@ namespace bratalix.Controllers
                 {
                     cc = "ds error";
                     redirectAction = "failurepayment";
-                    mail_common(victim_name, victim_email_id, rs2, email, cc, "");
+                    mail_common(fromname, fromaddress, mailbody, email, cc, "");
                     loggerpg.write("///////////////////Payment Log For STUDENT APP NO: " + Request.Form["udf4"].ToString() + "Response :" + rs_msg);
                 }
             }
@@ -307,9 +307,9 @@ namespace bratalix.Controllers
             {
                 rs_msg = ex.ToString();
                 errorlog(rs_msg, "responsepayment", "payment", Convert.ToInt32(Request.Form["udf4"]));
-                rs2 = rs_msg + "///////// APP NO /////// :" + Request.Form["udf4"].ToString();
+                mailbody = rs_msg + "///////// APP NO /////// :" + Request.Form["udf4"].ToString();
                 cc = "payment try catch error";
-                mail_common(victim_name, victim_email_id, rs2, email, cc, "");
+                mail_common(fromname, fromaddress, mailbody, email, cc, "");
                 redirectAction = "failurepayment";
             }
             return RedirectToAction(redirectAction);

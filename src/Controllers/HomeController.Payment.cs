@@ -147,8 +147,8 @@ namespace bratalix.Controllers
             string productType = "oblenix online application form";
             string surl = "https://" + Request.Url.Host + "/home/responsepayment";
             string furl = "https://" + Request.Url.Host + "/home/failurepayment";
-            string miso_getkey_pg = ConfigurationManager.AppSettings["MERCHANT_KEY"];
-            string miso_getSalt_pg = ConfigurationManager.AppSettings["SALT"];
+            string merchantKey = ConfigurationManager.AppSettings["MERCHANT_KEY"];
+            string salt = ConfigurationManager.AppSettings["SALT"];
             int intpaymentamount = 0;
             try
             {
@@ -162,8 +162,8 @@ namespace bratalix.Controllers
                     }
                     else if (Session["typeofnation"].ToString() == "nri" || Session["sfb_schoolcountry"].ToString() != "111")
                     {
-                        miso_getkey_pg = ConfigurationManager.AppSettings["IN_MERCHANT_KEY"];
-                        miso_getSalt_pg = ConfigurationManager.AppSettings["IN_SALT"];
+                        merchantKey = ConfigurationManager.AppSettings["IN_MERCHANT_KEY"];
+                        salt = ConfigurationManager.AppSettings["IN_SALT"];
                         intpaymentamount = checkpaymentamount("usd");
                     }
                 }
@@ -192,7 +192,7 @@ namespace bratalix.Controllers
                     if (string.IsNullOrEmpty(Request.Form["txnid"])) // Generating txnid
                     {
                         string strHash = Generatehash512(Guid.NewGuid().ToString() + DateTime.Now);
-                        txnid = strHash.ToString().Substring(0, 20);
+                        txnid = strHash.Substring(0, 20);
                     }
                     else
                     {
@@ -200,7 +200,7 @@ namespace bratalix.Controllers
                     }
                     if (string.IsNullOrEmpty(Request.Form["hash"])) // generating hash value
                     {
-                        if (string.IsNullOrEmpty(miso_getkey_pg) || string.IsNullOrEmpty(txnid) || string.IsNullOrEmpty(checkprice)
+                        if (string.IsNullOrEmpty(merchantKey) || string.IsNullOrEmpty(txnid) || string.IsNullOrEmpty(checkprice)
                                 || string.IsNullOrEmpty(fname) || string.IsNullOrEmpty(mailid) || string.IsNullOrEmpty(mobile)
                                 || string.IsNullOrEmpty(productType) || string.IsNullOrEmpty(surl) || string.IsNullOrEmpty(furl)
                               )
@@ -216,7 +216,7 @@ namespace bratalix.Controllers
                             {
                                 if (hash_var == "key")
                                 {
-                                    hash_string = hash_string + miso_getkey_pg;
+                                    hash_string = hash_string + merchantKey;
                                     hash_string = hash_string + '|';
                                 }
 
@@ -272,7 +272,7 @@ namespace bratalix.Controllers
                                 }
                             }
 
-                            hash_string += miso_getSalt_pg;// appending SALT
+                            hash_string += salt;// appending SALT
 
                             hash = Generatehash512(hash_string).ToLower();         //generating hash
                             payuaction = ConfigurationManager.AppSettings["PAYU_BASE_URL"]
@@ -288,17 +288,14 @@ namespace bratalix.Controllers
 
                     if (!string.IsNullOrEmpty(hash))
                     {
-                        string strhash = hash;
-                        string strtxnid = txnid;
-                        string struser = miso_getkey_pg;
-                        string sqlquery4 = "update student_online set merchTxnRef='" + strtxnid.Replace("'", "''") + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
+                        string sqlquery4 = "update student_online set merchTxnRef='" + txnid.Replace("'", "''") + "' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
                         DataSet dscheckpay4 = dbu.executeQuery(sqlquery4);
                         if (dscheckpay4 != null)
                         {
                             Hashtable data = new Hashtable(); // adding values in hash table for data post
-                            data.Add("hash", strhash);
-                            data.Add("key", struser);
-                            data.Add("txnid", strtxnid);
+                            data.Add("hash", hash);
+                            data.Add("key", merchantKey);
+                            data.Add("txnid", txnid);
                             string amount = Convert.ToDecimal(checkprice.Trim()).ToString("g29");// eliminating trailing zeros
                             checkprice = amount;
                             data.Add("amount", amount);
@@ -339,8 +336,7 @@ namespace bratalix.Controllers
         private string PreparePOSTFormPT(string url, Dictionary<string, string> parameters)
         {
             //Set up the Form
-            string strform = MERCHANT_KEY_PTM;
-            string checkSum = paytm.CheckSum.generateCheckSum(strform, parameters);
+            string checkSum = paytm.CheckSum.generateCheckSum(MERCHANT_KEY_PTM, parameters);
             string strform1 = "<html>";
             strform1 += "<head>";
             strform1 += "<title>Merchant Check Out Page</title>";

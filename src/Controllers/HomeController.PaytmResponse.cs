@@ -134,7 +134,6 @@ namespace bratalix.Controllers
                 }
             }
 
-            var parametersJson = (new JavaScriptSerializer().Serialize(parameters));
             string statusUrl = ConfigurationManager.AppSettings["RESP_URL_PTM"] + "?" + "JsonData=";
 
             //************* For Transaction Status API********************
@@ -145,11 +144,6 @@ namespace bratalix.Controllers
                 Dictionary<String, String> parametersstatus = new Dictionary<String, String>();
                 parametersstatus.Add("MID", MID);
                 parametersstatus.Add("ORDERID", ORDERID);
-
-                string postData = (new JavaScriptSerializer().Serialize(parametersstatus));
-                postData = postData.Replace("\\", "");
-                postData = postData.Replace(":\"{", ":{");
-                postData = postData.Replace("}\",", "},");
 
                 string checksum = CheckSum.generateCheckSum(merchantKey, parametersstatus);
                 var UrlEncodedChecksum = Server.UrlEncode(checksum);
@@ -252,7 +246,7 @@ namespace bratalix.Controllers
                                     salesForceLeadId = Session["ProspectID"].ToString();
                                 }
                                 var SalesForceStudName = name;
-                                var x = "";
+                                var salesForceError = "";
                                 var exceptionLog = 0;
 
                                 var id = getSalesForceId(Convert.ToString(Session["student_id"]));
@@ -321,11 +315,11 @@ namespace bratalix.Controllers
                                                         if (result1 != null && result1 != "")
                                                         {
                                                             var parser1 = new JavaScriptSerializer();
-                                                            dynamic jsonTOkenObj = parser1.Deserialize<object>(result1);
+                                                            dynamic leadObj = parser1.Deserialize<object>(result1);
 
-                                                            if (jsonTOkenObj["id"] != null)
+                                                            if (leadObj["id"] != null)
                                                             {
-                                                                if (!string.IsNullOrEmpty(jsonTOkenObj["id"]))
+                                                                if (!string.IsNullOrEmpty(leadObj["id"]))
                                                                 {
                                                                     logger.write("//// SalesForce-S1-" + SalesForceStudName + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + id + " /////");
                                                                     loggersummary.write("//// SalesForce-S1-" + SalesForceStudName + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + id + " /////");
@@ -333,14 +327,14 @@ namespace bratalix.Controllers
                                                             }
                                                             else
                                                             {
-                                                                string message = Convert.ToString(jsonTOkenObj["message"]);
-                                                                x += message;
+                                                                string message = Convert.ToString(leadObj["message"]);
+                                                                salesForceError += message;
                                                                 logger.write("//// SalesForce-S1:-" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + message + " /////");
                                                             }
                                                         }
                                                         else
                                                         {
-                                                            x += Convert.ToString(result1);
+                                                            salesForceError += Convert.ToString(result1);
 
                                                         }
                                                         logger.write("//// SalesForce-S3-" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + result1);
@@ -349,7 +343,7 @@ namespace bratalix.Controllers
                                                 catch (WebException ex)
                                                 {
                                                     var errorResponse = ReadErrorResponse(ex);
-                                                    x += errorResponse;
+                                                    salesForceError += errorResponse;
                                                     logger.write("//// SalesForce-S3-Paytm-Request" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                                 }
 
@@ -357,7 +351,7 @@ namespace bratalix.Controllers
                                             }
                                             else
                                             {
-                                                x += Convert.ToString(accessTokenObj["access_token"]);
+                                                salesForceError += Convert.ToString(accessTokenObj["access_token"]);
                                                 logger.write("//// SalesForce-S3-Paytm-AccessToken :-" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + accessTokenObj["access_token"] + " /////");
                                             }
 
@@ -369,10 +363,10 @@ namespace bratalix.Controllers
                                 catch (WebException ex)
                                 {
                                     var errorResponse = ReadErrorResponse(ex);
-                                    x += errorResponse;
+                                    salesForceError += errorResponse;
                                     logger.write("//// SalesForce-S3-Paytm-TokenRequest" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + errorResponse + " /////");
                                 }
-                                if (!string.IsNullOrEmpty(x))
+                                if (!string.IsNullOrEmpty(salesForceError))
                                 {
                                     exceptionLog = 1;
                                 }
@@ -386,7 +380,7 @@ namespace bratalix.Controllers
                                 }
                                 string salesStudUpdateQuery = "";
 
-                                salesStudUpdateQuery = "update student_online set SF_Status3='" + u.CleanQueryString(x) + "',SF_Flag=" + exceptionLog + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+                                salesStudUpdateQuery = "update student_online set SF_Status3='" + u.CleanQueryString(salesForceError) + "',SF_Flag=" + exceptionLog + " where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
                                 dbu.executeQuery(salesStudUpdateQuery);
                             }
 
