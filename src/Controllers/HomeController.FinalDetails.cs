@@ -107,8 +107,8 @@ namespace bratalix.Controllers
                     #region start SalesForce
                     ServicePointManager.Expect100Continue = true;
                     ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
-                    string SelesForceError = "";
-                    int flagg = 0;
+                    string SalesForceError = "";
+                    int flag = 0;
 
                     string data = "";
 
@@ -150,13 +150,13 @@ namespace bratalix.Controllers
                             if ((SalesForceTokenResult != null) && (SalesForceTokenResult != ""))
                             {
                                 JavaScriptSerializer SalesForcejss = new JavaScriptSerializer();
-                                dynamic SalesForcedss = SalesForcejss.Deserialize<object>(SalesForceTokenResult);
-                                if (!string.IsNullOrEmpty(SalesForcedss["access_token"]))
+                                dynamic SalesForceToken = SalesForcejss.Deserialize<object>(SalesForceTokenResult);
+                                if (!string.IsNullOrEmpty(SalesForceToken["access_token"]))
                                 {
                                     try
                                     {
                                         #region starttoken
-                                        var forcetoken = "Bearer " + SalesForcedss["access_token"];
+                                        var forcetoken = "Bearer " + SalesForceToken["access_token"];
                                         SalesForceReq = (HttpWebRequest)WebRequest.Create(SalesForceLeadStep4);
                                         SalesForceReq.Headers.Add("authorization", forcetoken);
                                         SalesForceReq.ContentType = "application/json";
@@ -175,10 +175,10 @@ namespace bratalix.Controllers
                                             if ((SalesForceResult != null) && (SalesForceResult != ""))
                                             {
                                                 JavaScriptSerializer Salesjs = new JavaScriptSerializer();
-                                                dynamic Salesdssd = Salesjs.Deserialize<object>(SalesForceResult);
-                                                if (Salesdssd.ContainsKey("id") && Salesdssd["id"] != null)
+                                                dynamic SalesForceLead = Salesjs.Deserialize<object>(SalesForceResult);
+                                                if (SalesForceLead.ContainsKey("id") && SalesForceLead["id"] != null)
                                                 {
-                                                    if (!string.IsNullOrEmpty(Salesdssd["id"]))
+                                                    if (!string.IsNullOrEmpty(SalesForceLead["id"]))
                                                     {
                                                         logger.write("//// SalesForce-S1-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesForceID + " /////");
                                                         loggersummary.write("//// SalesForce-S1-" + Session["email"].ToString() + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesForceID + " /////");
@@ -186,14 +186,14 @@ namespace bratalix.Controllers
                                                 }
                                                 else
                                                 {
-                                                    string salesMessage = Convert.ToString(Salesdssd["message"]);
-                                                    SelesForceError += salesMessage;
+                                                    string salesMessage = Convert.ToString(SalesForceLead["message"]);
+                                                    SalesForceError += salesMessage;
                                                     logger.write("//// SalesForce-S1:-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + salesMessage + " /////");
                                                 }
                                             }
                                             else
                                             {
-                                                SelesForceError += Convert.ToString(SalesForceResult);
+                                                SalesForceError += Convert.ToString(SalesForceResult);
                                             }
                                             logger.write("//// SalesForce-S4-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + SalesForceResult);
                                         }
@@ -201,14 +201,14 @@ namespace bratalix.Controllers
                                     }
                                     catch (WebException es)
                                     {
-                                        var SelesForceStep4Exception = ReadErrorResponse(es);
-                                        SelesForceError += SelesForceStep4Exception;
-                                        logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SelesForceStep4Exception + " /////");
+                                        var SalesForceStep4Exception = ReadErrorResponse(es);
+                                        SalesForceError += SalesForceStep4Exception;
+                                        logger.write("//// SalesForce-S4-Request" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForceStep4Exception + " /////");
                                     }
                                 }
                                 else
                                 {
-                                    logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForcedss["access_token"] + " /////");
+                                    logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForceToken["access_token"] + " /////");
                                 }
                             }
                         }
@@ -216,21 +216,21 @@ namespace bratalix.Controllers
                     }
                     catch (WebException ee)
                     {
-                        var strr = ReadErrorResponse(ee);
-                        SelesForceError += strr;
-                        logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + strr + " /////");
+                        var tokenError = ReadErrorResponse(ee);
+                        SalesForceError += tokenError;
+                        logger.write("//// SalesForce-S4-TokenRequest" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + tokenError + " /////");
                     }
                     #region More
-                    if (!string.IsNullOrEmpty(SelesForceError))
+                    if (!string.IsNullOrEmpty(SalesForceError))
                     {
-                        flagg = 1;
+                        flag = 1;
                     }
                     else
                     {
-                        int sss = getSalesForceException(Convert.ToString(Session["student_id"]));
-                        if (sss > 0)
+                        int exceptionCheck = getSalesForceException(Convert.ToString(Session["student_id"]));
+                        if (exceptionCheck > 0)
                         {
-                            flagg = 1;
+                            flag = 1;
                         }
                     }
                     #endregion
@@ -241,7 +241,7 @@ namespace bratalix.Controllers
                      + " address_permanent1='" + u.CleanQueryString(permanentaddr) + "',address_permanent2='" + u.CleanQueryString(address2) + "',address_permanent3='" + u.CleanQueryString(address3) + "' "
                      + " ,address_permanent4='" + u.CleanQueryString(address4) + "',address_permanent5='" + u.CleanQueryString(address5) + "',address_permanent6='" + u.CleanQueryString(address6) 
                      + "',Ppincode='" + u.CleanQueryString(pincode) + "',fillstatus='Complete', uploadimg='" + u.CleanQueryString(imgfilename) + "',trdate=getdate(),examcity='" + u.CleanQueryString(examcity1 ?? string.Empty) + "',examcity2='" + u.CleanQueryString(examcity2 ?? string.Empty) + "',"
-                 + "SF_Status4='" + u.CleanQueryString(SelesForceError) + "',SF_Flag=" + flagg + "  where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
+                 + "SF_Status4='" + u.CleanQueryString(SalesForceError) + "',SF_Flag=" + flag + "  where studid=" + Convert.ToInt32(Session["student_id"]) + " ";
 
                     DataSet ds = dbu.executeQuery(applyquery);
                     if (ds != null)
