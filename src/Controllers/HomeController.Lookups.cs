@@ -86,8 +86,8 @@ namespace bratalix.Controllers
                 {
                     if (Session["coachinginstitute"] != null)
                     {
-                        string qry = Convert.ToString(Session["coachinginstitute"]);
-                        if (qry == ds.Tables[0].Rows[i]["coachinginstitute"].ToString())
+                        string selected = Convert.ToString(Session["coachinginstitute"]);
+                        if (selected == ds.Tables[0].Rows[i]["coachinginstitute"].ToString())
                         {
                             result += "<option  Value='" + ds.Tables[0].Rows[i]["coachinginstitute"].ToString() + "' selected>" + ds.Tables[0].Rows[i]["coachinginstitute"].ToString() + "</option> ";
                         }
@@ -116,8 +116,8 @@ namespace bratalix.Controllers
                 {
                     if (Session["sourse"] != null)
                     {
-                        string qry = Convert.ToString(Session["sourse"]);
-                        if (qry == ds.Tables[0].Rows[i]["enquirysource"].ToString())
+                        string selected = Convert.ToString(Session["sourse"]);
+                        if (selected == ds.Tables[0].Rows[i]["enquirysource"].ToString())
                         {
                             result += "<option  Value='" + ds.Tables[0].Rows[i]["enqsrcid"].ToString() + "' selected>" + ds.Tables[0].Rows[i]["enquirysource"].ToString() + "</option> ";
                         }
@@ -276,8 +276,8 @@ namespace bratalix.Controllers
                 {
                     if (Session["course"] != null)
                     {
-                        string qry = Convert.ToString(Session["course"]);
-                        if (qry == ds.Tables[0].Rows[i]["c_name"].ToString())
+                        string selected = Convert.ToString(Session["course"]);
+                        if (selected == ds.Tables[0].Rows[i]["c_name"].ToString())
                         {
                             result += "<option Value='" + ds.Tables[0].Rows[i]["c_id"].ToString() + "' selected>" + ds.Tables[0].Rows[i]["c_name"].ToString() + "</option> ";
                         }
@@ -499,7 +499,7 @@ namespace bratalix.Controllers
                 sumhtmlval += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < count; i++)
                 {
-                    sumhtmlval += "<option Value='" + Convert.ToInt32(minyear + i) + "' >" + Convert.ToInt32(minyear + i) + "</option> ";
+                    sumhtmlval += "<option Value='" + (minyear + i) + "' >" + (minyear + i) + "</option> ";
                 }
             }
             else if (type == "noapplyingug")
@@ -507,7 +507,7 @@ namespace bratalix.Controllers
                 sumhtmlval += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < count; i++)
                 {
-                    sumhtmlval += "<option Value='" + Convert.ToInt32(minyear + i) + "' >" + Convert.ToInt32(minyear + i) + "</option> ";
+                    sumhtmlval += "<option Value='" + (minyear + i) + "' >" + (minyear + i) + "</option> ";
                 }
             }
             else if (type == "noapplyingpg")
@@ -523,7 +523,7 @@ namespace bratalix.Controllers
                 sumhtmlval += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < count; i++)
                 {
-                    sumhtmlval += "<option Value='" + Convert.ToInt32(minyear + i) + "' >" + Convert.ToInt32(minyear + i) + "</option> ";
+                    sumhtmlval += "<option Value='" + (minyear + i) + "' >" + (minyear + i) + "</option> ";
                 }
             }
             else if (type == "nopg")
@@ -531,7 +531,7 @@ namespace bratalix.Controllers
                 sumhtmlval += "<option Value='0' selected >Select Year *</option> ";
                 for (int i = 0; i < count; i++)
                 {
-                    sumhtmlval += "<option Value='" + Convert.ToInt32(minyear + i) + "' >" + Convert.ToInt32(minyear + i) + "</option> ";
+                    sumhtmlval += "<option Value='" + (minyear + i) + "' >" + (minyear + i) + "</option> ";
                 }
             }
             else if (type == "yes")
@@ -563,7 +563,7 @@ namespace bratalix.Controllers
             string result;
             try
             {
-                string text2str = "";
+                string smsresponse = "";
                 int randomNumber;
                 using (RNGCryptoServiceProvider random = new RNGCryptoServiceProvider())
                 {
@@ -581,12 +581,12 @@ namespace bratalix.Controllers
                     HttpWebResponse oResponse = (HttpWebResponse)oRequest.GetResponse();
                     using (StreamReader sr = new StreamReader(oResponse.GetResponseStream()))
                     {
-                        text2str = sr.ReadToEnd();
+                        smsresponse = sr.ReadToEnd();
                     }
                 }
                 catch (Exception e)
                 {
-                    text2str = "<ERROR>" + e.ToString();
+                    smsresponse = "<ERROR>" + e.ToString();
                 }
                 try
                 {
@@ -601,7 +601,7 @@ namespace bratalix.Controllers
                 catch (Exception)
                 {
                 }
-                if (text2str.Contains("<ERROR>"))
+                if (smsresponse.Contains("<ERROR>"))
                 {
                     if (emailsend)
                     {
@@ -627,7 +627,7 @@ namespace bratalix.Controllers
                     result = "Enter OTP sent to your mobile number or Email ID###";
                 }
                 string queryOTPupdatesms = "insert into tb_1001_sms_otp(otp_message,otp,name,email,mobile,response_message,visible,created_on)values" +
-                    "('" + smsstrotp + "','" + otpnumber + "','','','" + EscapeSqlLiteral(phone) + "','" + u.SqlFriendly(text2str.Trim()) + "',1,getdate())";
+                    "('" + smsstrotp + "','" + otpnumber + "','','','" + EscapeSqlLiteral(phone) + "','" + u.SqlFriendly(smsresponse.Trim()) + "',1,getdate())";
                 dbu.executeQuery(queryOTPupdatesms);
             }
             catch (Exception exc)
@@ -676,8 +676,7 @@ namespace bratalix.Controllers
         public String Generatehash512(String text)
         {
             Byte[] HashValue;
-            Byte[] message = UTF8Encoding.UTF8.GetBytes(text);
-            UnicodeEncoding UE = new UnicodeEncoding();
+            Byte[] message = Encoding.UTF8.GetBytes(text);
             SHA512Managed hashstring = new SHA512Managed();
             string hex = "";
             HashValue = hashstring.ComputeHash(message);

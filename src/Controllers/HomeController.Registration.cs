@@ -56,18 +56,18 @@ namespace bratalix.Controllers
                         switch (count)
                         {
                             case 1:
-                                prgram1 = programs[0].ToString();
+                                prgram1 = programs[0];
                                 cstring = getprogramname(prgram1);
                                 break;
                             case 2:
-                                prgram1 = programs[0].ToString();
-                                prgram2 = programs[1].ToString();
+                                prgram1 = programs[0];
+                                prgram2 = programs[1];
                                 cstring = getprogramname(prgram1) + "; " + getprogramname(prgram2);
                                 break;
                             case 3:
-                                prgram1 = programs[0].ToString();
-                                prgram2 = programs[1].ToString();
-                                prgram3 = programs[2].ToString();
+                                prgram1 = programs[0];
+                                prgram2 = programs[1];
+                                prgram3 = programs[2];
                                 cstring = getprogramname(prgram1) + "; " + getprogramname(prgram2) + "; " + getprogramname(prgram3);
                                 break;
                         }
@@ -204,7 +204,7 @@ namespace bratalix.Controllers
 
                         DateTime parseDateTime = DateTime.ParseExact(dob, "yyyy-mm-dd", null);
                         string ip = u.GetIP();
-                        var saveab = "insert into student_online(studid,fname,mname,lname,dob,email,mobile,level,\r\n                                        enquirysourse,coaching,othercoaching,trdate,facebookuser,UpdatedStatus,crminsertflag,\r\n                                        crmleadguid,isopportunitycreated,adminlock,contactflag,nationality,ccountry,cstate,Ccity,\r\n                                        address_current2,courseid,appcat,examcat,score,ip,fillstatus,utm_source,utm_medium,\r\n                                        utm_campaign,Applying_year,appstatus,addeddate,feepayment,bookseller_code,SalesForceID,gender,SF_Status1,SF_Flag,Datasource,Lead_Subsource1,nricity,applicationmade,marketing_code\r\n                                                    ,nrischoolcity,program1,program2,program3,schoolname,schoolcountry,otherschoolcountry\r\n                                                    , term , device, creative , loc_physical_ms, adgroup, placement , target, gclid\r\n                                                    )\r\n                                        values('" + id2 + "','" + u.CleanQueryString(firstname) + "','" + u.CleanQueryString(middlename) + "','"
+                        var insertstudent = "insert into student_online(studid,fname,mname,lname,dob,email,mobile,level,\r\n                                        enquirysourse,coaching,othercoaching,trdate,facebookuser,UpdatedStatus,crminsertflag,\r\n                                        crmleadguid,isopportunitycreated,adminlock,contactflag,nationality,ccountry,cstate,Ccity,\r\n                                        address_current2,courseid,appcat,examcat,score,ip,fillstatus,utm_source,utm_medium,\r\n                                        utm_campaign,Applying_year,appstatus,addeddate,feepayment,bookseller_code,SalesForceID,gender,SF_Status1,SF_Flag,Datasource,Lead_Subsource1,nricity,applicationmade,marketing_code\r\n                                                    ,nrischoolcity,program1,program2,program3,schoolname,schoolcountry,otherschoolcountry\r\n                                                    , term , device, creative , loc_physical_ms, adgroup, placement , target, gclid\r\n                                                    )\r\n                                        values('" + id2 + "','" + u.CleanQueryString(firstname) + "','" + u.CleanQueryString(middlename) + "','"
                             + u.CleanQueryString(lastname) + "','" + EscapeSqlText(dob) + "','" + u.CleanQueryString(email) + "','" + u.CleanQueryString(phone) + "','" + u.CleanQueryString(study) + "','"
                             + u.CleanQueryString(source) + "','" + u.CleanQueryString(coaching) + "','" + u.CleanQueryString(othercoachingcentre) + "'," + "getdate(),0,0,'" + crminsertflag + "','"
                             + EscapeSqlText(crmleadguid) + "',0,0,0,'" + u.CleanQueryString(typeofnation) + "','" + u.CleanQueryString(country) + "','" + u.CleanQueryString(state) + "','"
@@ -225,7 +225,7 @@ namespace bratalix.Controllers
                             + "');SELECT @@IDENTITY as id";
 
 
-                        DataSet ds2 = dbu.executeQuery(saveab);
+                        DataSet ds2 = dbu.executeQuery(insertstudent);
                         Monitor.Exit(typeof(HomeController));
                         if (ds2 != null && ds2.Tables.Count > 0)
                         {
@@ -241,7 +241,7 @@ namespace bratalix.Controllers
                             Session["coachinginstitute"] = coaching;
                             Session["typeofnation"] = typeofnation;
                             Session["sfb_coursename"] = getcoursename(courseid);
-                            Session["sfb_dob"] = dob.ToString();
+                            Session["sfb_dob"] = dob;
                             Session["sfb_firstname"] = firstname;
                             Session["sfb_middlename"] = middlename;
                             Session["sfb_lastname"] = lastname;
@@ -321,7 +321,7 @@ namespace bratalix.Controllers
                                         tokeninput += "\"schoolcity\":\"" + HttpUtility.JavaScriptStringEncode(nrischoolcity) + "\",";
                                         tokeninput += "\"SourceMedium\":\"" + HttpUtility.JavaScriptStringEncode(utm_medium) + "\",";
                                         tokeninput += "\"SourceCampaign\":\"" + HttpUtility.JavaScriptStringEncode(utm_campaign) + "\",";
-                                        tokeninput += "\"csid\":\"" + Convert.ToString(getprogramCSCode(prgram1)) + "\",";
+                                        tokeninput += "\"csid\":\"" + getprogramCSCode(prgram1) + "\",";
                                         tokeninput += "\"SourceTerm\":\"" + HttpUtility.JavaScriptStringEncode(term) + "\",";
                                         tokeninput += "\"device\":\"" + HttpUtility.JavaScriptStringEncode(device) + "\",";
                                         tokeninput += "\"creative\":\"" + HttpUtility.JavaScriptStringEncode(creative) + "\",";
@@ -485,7 +485,7 @@ namespace bratalix.Controllers
                                                 dbu.executeQuery(save3);
                                             }
 
-                                            mesg = sms_common(msg, Convert.ToString(Session["phone"].ToString()));
+                                            mesg = sms_common(msg, Session["phone"].ToString());
                                             insert_sms_mail_result(1, 0, mesg, student_id, Convert.ToString(Session["phone"]), "Thankyousms");
                                         }
                                         else if (typeofnation == "nri")
@@ -518,7 +518,7 @@ namespace bratalix.Controllers
                                         insert_sms_mail_result(0, 1, mesg1, student_id, Convert.ToString(Session["phone"]), "Thankyoumail");
 
 
-                                        var verificationlink = "http://apply.example/verifyemail?vL=" + cr.Encrypt(student_id.ToString());
+                                        var verificationlink = "http://apply.example/verifyemail?vL=" + cr.Encrypt(student_id);
 
                                         var verificationmaild = "Hello " + firstname + ", <br/> Thank you for registering with OBLENIX. <br/> Please click the following link to verify your email address: <br/><a href='" + verificationlink + "' target='_blank'>Click here to verify</a> ";
 

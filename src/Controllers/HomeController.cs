@@ -107,7 +107,7 @@ namespace bratalix.Controllers
         {
             try
             {
-                string qry = "insert into tb_1002_error_log(error_msg,error_action,error_type,created_on,student_id)values('" + u.SqlFriendly(error_msg) + "','" + SqlText(error_action) + "','" + SqlText(error_type) + "',getdate(),'" + Convert.ToInt32(student_id) + "')";
+                string qry = "insert into tb_1002_error_log(error_msg,error_action,error_type,created_on,student_id)values('" + u.SqlFriendly(error_msg) + "','" + SqlText(error_action) + "','" + SqlText(error_type) + "',getdate(),'" + student_id + "')";
                 DataSet dsString = dbu.executeQuery(qry);
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace bratalix.Controllers
             return new string(chars);
         }
         #endregion
-        #region antiqueappno
+        #region uniqueappno
         public int generateappno(string student_id, string courseid, string Applying_year)
         {
             int appnumber = 0;
@@ -221,7 +221,7 @@ namespace bratalix.Controllers
                 if (resString.Contains("<ERROR>"))
                 {
                     resstring1 = "false";
-                    errorlog(resString.ToString(), "sms", "form", Convert.ToInt32(Session["student_id"]));
+                    errorlog(resString, "sms", "form", Convert.ToInt32(Session["student_id"]));
                     return resstring1;
                 }
                 else
@@ -233,7 +233,7 @@ namespace bratalix.Controllers
             }
             catch (Exception)
             {
-                errorlog(resString.ToString(), "sms", "form", Convert.ToInt32(Session["student_id"]));
+                errorlog(resString, "sms", "form", Convert.ToInt32(Session["student_id"]));
             }
             return resstring1;
 
@@ -273,7 +273,7 @@ namespace bratalix.Controllers
         #region emailcontent
         public string BindEmailContentHTML(string stud_id)
         {
-            bratalix.Gutils.Crypt crp = new bratalix.Gutils.Crypt(); ;
+            Crypt crp = new Crypt();
             #region
             string strHTML = "";
             string appno = "";
