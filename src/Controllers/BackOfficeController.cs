@@ -39,7 +39,7 @@ namespace bratalix.Controllers
         {
             string strUserName = "";
             string strPassword = "";
-            int blnResult = 0;
+            int loginResult = 0;
 
             strUserName = login.UserName;
             strPassword = login.Password;
@@ -54,8 +54,8 @@ namespace bratalix.Controllers
             objparams[2].Value = 0;
 
             DataSet dstData = objDbu.executeSP(true, "[sp_LoginCheck]", objparams);
-            blnResult = Convert.ToInt32(objparams[2].Value.ToString());
-            if (blnResult == 1)
+            loginResult = Convert.ToInt32(objparams[2].Value.ToString());
+            if (loginResult == 1)
             {
                 Session["userid"] = dstData.Tables[0].Rows[0]["trid"].ToString();
                 Session["username"] = dstData.Tables[0].Rows[0]["name"].ToString();

@@ -78,17 +78,17 @@ namespace bratalix.Controllers
                                 if (result != null && result != "")
                                 {
                                     JavaScriptSerializer json_serializer = new JavaScriptSerializer();
-                                    dynamic routes_list = json_serializer.Deserialize<object>(result);
+                                    dynamic exchangerates = json_serializer.Deserialize<object>(result);
 
-                                    if (routes_list["rates"] != null && routes_list["rates"]["INR"] != null)
+                                    if (exchangerates["rates"] != null && exchangerates["rates"]["INR"] != null)
                                     {
-                                        dynamic m = routes_list["rates"]["INR"];
-                                        decimal convertedamount = Convert.ToInt32(ds.Tables[0].Rows[0]["amount"].ToString()) / Convert.ToDecimal(Convert.ToString(m));
+                                        dynamic inrrate = exchangerates["rates"]["INR"];
+                                        decimal convertedamount = Convert.ToInt32(ds.Tables[0].Rows[0]["amount"].ToString()) / Convert.ToDecimal(Convert.ToString(inrrate));
                                         pamount = Math.Round(convertedamount, 2);
 
-                                        string strucurequery = "";
-                                        strucurequery = "update tb_application_fee_master set AmountCurrencyWise=" + pamount + ",CurrencyUpdateDate=getdate() where currency='" + safecurrency + "' ";
-                                        dbu.executeQuery(strucurequery);
+                                        string updatequery = "";
+                                        updatequery = "update tb_application_fee_master set AmountCurrencyWise=" + pamount + ",CurrencyUpdateDate=getdate() where currency='" + safecurrency + "' ";
+                                        dbu.executeQuery(updatequery);
                                     }
                                 }
                             }

@@ -43,16 +43,16 @@ namespace bratalix.Controllers
 
                 SqlParameter[] param = new SqlParameter[3];
 
-                param[0] = new SqlParameter("@email", System.Data.SqlDbType.VarChar);
+                param[0] = new SqlParameter("@email", SqlDbType.VarChar);
 
                 param[0].Value = email;
 
-                param[1] = new SqlParameter("@password", System.Data.SqlDbType.VarChar);
+                param[1] = new SqlParameter("@password", SqlDbType.VarChar);
 
                 param[1].Value = password;
 
 
-                param[2] = new SqlParameter("@result", System.Data.SqlDbType.Int);
+                param[2] = new SqlParameter("@result", SqlDbType.Int);
                 param[2].Direction = ParameterDirection.Output;
 
                 param[2].Value = 0;
