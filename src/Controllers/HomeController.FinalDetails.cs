@@ -1,6 +1,5 @@
 using System;
 using System.Data;
-using System.Data.Entity;
 using System.IO;
 using System.Linq.Expressions;
 using System.Net;
