@@ -2,7 +2,7 @@ using Microsoft.Data.Sqlite;
 
 namespace Oblenix.Tests;
 
-// Reads the site's database file to check what a job stored, and sets up rows a test needs.
+// Reads the site's database file to check what a page stored, and sets up rows a test needs.
 public static class Database
 {
     public static readonly string File = Environment.GetEnvironmentVariable("DB_PATH") ?? Path.Combine(AppContext.BaseDirectory, "../../../../../src/App_Data/oblenix.db");
