@@ -115,11 +115,11 @@ namespace bratalix.Controllers
                                             var httpResponseLeadStep2 = (HttpWebResponse)request1.GetResponse();
                                             using (var streamReader2 = new StreamReader(httpResponseLeadStep2.GetResponseStream()))
                                             {
-                                                var resultresults = streamReader2.ReadToEnd();
-                                                if (resultresults != null && resultresults != "")
+                                                var leadResult = streamReader2.ReadToEnd();
+                                                if (leadResult != null && leadResult != "")
                                                 {
                                                     JavaScriptSerializer seruser = new JavaScriptSerializer();
-                                                    dynamic deserializedResponse = seruser.Deserialize<object>(resultresults);
+                                                    dynamic deserializedResponse = seruser.Deserialize<object>(leadResult);
                                                     if (deserializedResponse.ContainsKey("id") && deserializedResponse["id"] != null)
                                                     {
                                                         if (!string.IsNullOrEmpty(deserializedResponse["id"]))
@@ -137,9 +137,9 @@ namespace bratalix.Controllers
                                                 }
                                                 else
                                                 {
-                                                    ResultMsg += Convert.ToString(resultresults);
+                                                    ResultMsg += Convert.ToString(leadResult);
                                                 }
-                                                logger.write("//// SalesForce-S2-" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + resultresults);
+                                                logger.write("//// SalesForce-S2-" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Response Data:" + leadResult);
                                             }
                                         }
                                         catch ( WebException e)

@@ -20,7 +20,7 @@ namespace bratalix.Controllers
         {
             string status = "";
             string mailto = "";
-            string utr = "";
+            string mailstatus = "";
             string fmail = "OBLENIX";
             string fromemail1 = "enrollments@university.example";
             string cc = "";
@@ -42,8 +42,8 @@ namespace bratalix.Controllers
                     errorlog("ds error failurepayment", "failurepayment", "payment", Convert.ToInt32(Session["student_id"]));
                     string message1 = "ds error failurepayment";
                     cc = "ds error failurepayment";
-                    utr = mail_common(fmail, fromemail1, message1, fromstudent, cc, "");
-                    insert_sms_mail_result(0, 1, utr, Convert.ToInt32(Session["student_id"]).ToString(), Convert.ToString(Session["phone"]), "Thankyoumail");
+                    mailstatus = mail_common(fmail, fromemail1, message1, fromstudent, cc, "");
+                    insert_sms_mail_result(0, 1, mailstatus, Convert.ToInt32(Session["student_id"]).ToString(), Convert.ToString(Session["phone"]), "Thankyoumail");
                 }
             }
             catch (Exception exe)
@@ -51,8 +51,8 @@ namespace bratalix.Controllers
                 errorlog(exe.ToString(), "failurepayment", "payment", Convert.ToInt32(Session["student_id"]));
                 string message1 = exe.ToString();
                 cc1 = "payment try catch error";
-                utr = mail_common(fmail, fromemail1, message1, fromstudent, cc1, "");
-                insert_sms_mail_result(0, 1, utr, Convert.ToInt32(Session["student_id"]).ToString(), Convert.ToString(Session["phone"]), "Thankyoumail");
+                mailstatus = mail_common(fmail, fromemail1, message1, fromstudent, cc1, "");
+                insert_sms_mail_result(0, 1, mailstatus, Convert.ToInt32(Session["student_id"]).ToString(), Convert.ToString(Session["phone"]), "Thankyoumail");
             }
             return View((object)status);
         }

@@ -174,9 +174,9 @@ namespace bratalix.Controllers
                             string name = ApplicantName;
                             string salesForceError = string.Empty;
                             int flag = 0;
-                            string SalesforceactionId = getSalesForceId(Convert.ToString(Session["student_id"]));
+                            string SalesforceId = getSalesForceId(Convert.ToString(Session["student_id"]));
                             string data = "{\"data\":{";
-                            data += "\"id\":\"" + SalesforceactionId + "\",";
+                            data += "\"id\":\"" + SalesforceId + "\",";
                             data += "\"paymentmode\":\"" + "Pay with PayU" + "\",";
                             data += "\"paymentsubmode\":\"" + "" + "\",";
                             data += "\"paymentstatus\":\"" + "Paid" + "\",";
@@ -232,8 +232,8 @@ namespace bratalix.Controllers
                                                         {
                                                             if (!string.IsNullOrEmpty(obj1["id"]))
                                                             {
-                                                                logger.write("//// SalesForce-S1-" + name + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesforceactionId + " /////");
-                                                                loggersummary.write("//// SalesForce-S1-" + name + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesforceactionId + " /////");
+                                                                logger.write("//// SalesForce-S1-" + name + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesforceId + " /////");
+                                                                loggersummary.write("//// SalesForce-S1-" + name + "-" + email + "-" + DateTime.Now.Date.ToString("dd/MM/yyyy") + "Status: Sucess" + SalesforceId + " /////");
                                                             }
                                                         }
                                                         else
