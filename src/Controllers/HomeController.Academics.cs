@@ -20,7 +20,7 @@ namespace bratalix.Controllers
             String marks = "";
             try
             {
-                if (string.IsNullOrEmpty(typeofnation) || string.IsNullOrEmpty(typeofnation))
+                if (string.IsNullOrEmpty(typeofnation) || string.IsNullOrEmpty(tenthmarktype))
                 {
                     Response = "false";
                 }
@@ -96,7 +96,7 @@ namespace bratalix.Controllers
                                 {
                                     JavaScriptSerializer ser = new JavaScriptSerializer();
                                     dynamic deserializedResponse1 = ser.Deserialize<object>(result1);
-                                    if (!string.IsNullOrEmpty(deserializedResponse1["access_token"]))
+                                    if (deserializedResponse1.ContainsKey("access_token") && !string.IsNullOrEmpty(deserializedResponse1["access_token"]))
                                     {
                                         string headerAuthorization = "Bearer " + deserializedResponse1["access_token"];
                                         try
@@ -152,8 +152,8 @@ namespace bratalix.Controllers
                                     else
                                     {
 
-                                        ResultMsg += Convert.ToString(deserializedResponse1["access_token"]);
-                                        logger.write("//// SalesForce-S2-AccessToken :-" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + deserializedResponse1["access_token"] + " /////");
+                                        ResultMsg += result1;
+                                        logger.write("//// SalesForce-S2-AccessToken :-" + leadFirstName + " - " + leadEmail + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result1 + " /////");
                                     }
                                 }
                             }

@@ -28,7 +28,6 @@ namespace bratalix.Controllers
                 getappnoqrystring(hdnstudentid);
             }
             string applyquery = "";
-            string Message = "";
             string photopath = "";
             string imgfilename = "";
             string ppath = "";
@@ -150,7 +149,7 @@ namespace bratalix.Controllers
                             {
                                 JavaScriptSerializer SalesForcejss = new JavaScriptSerializer();
                                 dynamic SalesForceToken = SalesForcejss.Deserialize<object>(SalesForceTokenResult);
-                                if (!string.IsNullOrEmpty(SalesForceToken["access_token"]))
+                                if (SalesForceToken.ContainsKey("access_token") && !string.IsNullOrEmpty(SalesForceToken["access_token"]))
                                 {
                                     try
                                     {
@@ -207,7 +206,7 @@ namespace bratalix.Controllers
                                 }
                                 else
                                 {
-                                    logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForceToken["access_token"] + " /////");
+                                    logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForceTokenResult + " /////");
                                 }
                             }
                         }
@@ -264,7 +263,7 @@ namespace bratalix.Controllers
                 return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
             }
 
-            return RedirectToAction(Message);
+            return Redirect("/apply?student_id=" + cr.EncryptForQueryString(hdnstudentid));
         }
         #endregion
 

@@ -185,7 +185,7 @@ namespace bratalix.Controllers
                             }
                         }
 
-                        if (Bcode != "" && Bcode != null)
+                        if (Bcode != "" && Bcode != null && Bcode != "Mobileapp")
                         {
                             mediumValue = "Bookseller";
                             sourceValue = bookseller;
@@ -360,7 +360,7 @@ namespace bratalix.Controllers
 
 
 
-                                                    if (!string.IsNullOrEmpty(getdata1["access_token"]))
+                                                    if (getdata1.ContainsKey("access_token") && !string.IsNullOrEmpty(getdata1["access_token"]))
                                                     {
 
                                                         try
@@ -437,8 +437,8 @@ namespace bratalix.Controllers
                                                     }
                                                     else
                                                     {
-                                                        sf_status += Convert.ToString(getdata1["access_token"]);
-                                                        logger.write("//// SalesForce-S1-AccessToken :-" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + getdata1["access_token"] + " /////");
+                                                        sf_status += result2;
+                                                        logger.write("//// SalesForce-S1-AccessToken :-" + firstname + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result2 + " /////");
                                                     }
 
                                                 }

@@ -62,7 +62,7 @@ namespace bratalix.Controllers
                     filename1 = filename1.Replace("'", "`");
                     filename1 = filename1.Replace(" ", string.Empty);
                     path = Server.MapPath("~/profileimages/");
-                    var fileext = Path.GetExtension(file.FileName);
+                    var fileext = Path.GetExtension(file.FileName).ToLower();
                     filename = "test" + DateTime.Now.Ticks + fileext;
 
                     basepath = Path.Combine(Server.MapPath("~/profileimages/" + filename));

@@ -134,6 +134,8 @@ namespace bratalix.Controllers
                 string SMSMessage = msg;
                 string SMSMobile = dsPassword.Tables[0].Rows[0]["mobile"].ToString();
                 string email = dsPassword.Tables[0].Rows[0]["email"].ToString();
+                string mailstatus = "";
+                string smsstatus = "";
                 try
                 {
                     if (dsPassword.Tables[0].Rows[0]["email"].ToString() != "")
@@ -149,7 +151,7 @@ namespace bratalix.Controllers
 
                         string fromname = "enrollments@admissions.example";
                         string subject = "OBLENIX | Forgot password";
-                        mail_common("OBLENIX | Forgot Password", fromname, data, email, subject, "");
+                        mailstatus = mail_common("OBLENIX | Forgot Password", fromname, data, email, subject, "");
                     }
 
 
@@ -163,14 +165,14 @@ namespace bratalix.Controllers
                 {
                     if (SMSMobile != "")
                     { 
-                        sms_common(SMSMessage, SMSMobile);
+                        smsstatus = sms_common(SMSMessage, SMSMobile);
                     }
                 }
                 catch (Exception ex)
                 {
 
                 }
-                ViewBag.msgforgot = "success";
+                ViewBag.msgforgot = (mailstatus == "Mail Sent" || smsstatus == "true") ? "success" : "failure";
                 return View();
             }
             else
