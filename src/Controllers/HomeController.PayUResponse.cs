@@ -133,11 +133,14 @@ namespace bratalix.Controllers
                     sql = @"insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,
                                                 transactionNo,vpcmessage,Payment_mode)
                                                 values('1',getdate(),'" + Request.Form["amount"].ToString().Replace("'", "''") + "','" + Convert.ToString(Session["appno"]) + "','" + Convert.ToString(merchantTxnId).Replace("'", "''") + "','" + Request.Form["status"].ToString() + "','Pay with PayU')";
-                    dbu.executeQuery(sql);
+                    if (dbu.executeQuery(sql) == null)
+                    {
+                        loggerpg.write("///////////////////Payment Log For STUDENT APP NO: " + Request.Form["udf4"].ToString() + " not saved :" + sql);
+                    }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-
+                    loggerpg.write("///////////////////Payment Log For STUDENT APP NO: " + Request.Form["udf4"].ToString() + "Catch MSG :" + ex.ToString());
                 }
                 sql = "update student_online set  feepayment='1',paymentdate=getdate(),orderInfo='" + Convert.ToString(Session["appno"]) + "',transactionNo='" + Convert.ToString(merchantTxnId).Replace("'", "''") + "',vpcmessage='" + rs_msg + "',Payment_mode='Pay with PayU',paymentsubmode='' where studid='" + Convert.ToInt32(Session["student_id"]) + "'";
 
@@ -181,7 +184,7 @@ namespace bratalix.Controllers
                             data += "\"paymentsubmode\":\"" + "" + "\",";
                             data += "\"paymentstatus\":\"" + "Paid" + "\",";
                             data += "\"Status\":\"" + "Paid" + "\",";
-                            data += "\"paymentdate\":\"" + DateTime.Parse(paymentdate).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+                            data += "\"paymentdate\":\"" + DateTime.Parse(paymentdate).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
                             data += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                             data += "\"Company\":\"OBLENIX\"";
                             data += "}}";
@@ -205,7 +208,7 @@ namespace bratalix.Controllers
                                     {
                                         var serializer = new System.Web.Script.Serialization.JavaScriptSerializer();
                                         var obj = serializer.Deserialize<dynamic>(result);
-                                        if (!string.IsNullOrEmpty(obj["access_token"]))
+                                        if (obj.ContainsKey("access_token") && !string.IsNullOrEmpty(obj["access_token"]))
                                         {
                                             try
                                             {
@@ -228,7 +231,7 @@ namespace bratalix.Controllers
                                                     {
                                                         var serializer1 = new System.Web.Script.Serialization.JavaScriptSerializer();
                                                         var obj1 = serializer1.Deserialize<dynamic>(result1);
-                                                        if (obj1["id"] != null)
+                                                        if (obj1.ContainsKey("id") && obj1["id"] != null)
                                                         {
                                                             if (!string.IsNullOrEmpty(obj1["id"]))
                                                             {
@@ -259,7 +262,7 @@ namespace bratalix.Controllers
                                         }
                                         else
                                         {
-                                            logger.write("//// SalesForce-S3-PayU-AccessToken :-" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + obj["access_token"] + " /////");
+                                            logger.write("//// SalesForce-S3-PayU-AccessToken :-" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result + " /////");
                                         }
                                     }
                                 }

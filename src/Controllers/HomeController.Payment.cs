@@ -86,6 +86,7 @@ namespace bratalix.Controllers
             catch (Exception ex)
             {
                 errorlog(ex.ToString(), "insertstage3", "form", Convert.ToInt32(Session["student_id"]));
+                return View("Payment");
             }
             string strcallbackurl = "https://" + Request.Url.Host + "/home/responsepaymentpt";
             string checkprice = intpaymentamount.ToString();
@@ -128,6 +129,7 @@ namespace bratalix.Controllers
                 catch (Exception e)
                 {
                     loggerpgpt.write("PG-PT Catch" + e.StackTrace.ToString());
+                    return View("Payment");
                 }
             }
             else
@@ -171,6 +173,7 @@ namespace bratalix.Controllers
             catch (Exception ex)
             {
                 errorlog(ex.ToString(), "insertstage3", "form", Convert.ToInt32(Session["student_id"]));
+                return View();
             }
             string checkprice = intpaymentamount.ToString();
             Session["amount"] = checkprice;

@@ -161,7 +161,7 @@ namespace bratalix.Controllers
 
 
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-                httpWebRequest.Headers.Add("ContentType", "application/json");
+                httpWebRequest.ContentType = "application/json";
                 httpWebRequest.Method = "POST";
 
                 using (var streamWriteruat = new StreamWriter(httpWebRequest.GetRequestStream()))
@@ -189,12 +189,17 @@ namespace bratalix.Controllers
                 try
                 {
 
-                    string payment_sql = "insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,\r\n                                                transactionNo,vpcmessage,Payment_mode,response)\r\n                                                values('1',getdate(),'" + Request.Form["TXNAMOUNT"].ToString().Replace("'", "''") + "','" + Request.Form["MERC_UNQ_REF"].ToString().Replace("'", "''") + "','" + TXNID.Replace("'", "''") + "','" + STATUS.Replace("'", "''") + "','Pay with Paytm','" + responseData.Replace("'", "''") + "')";
-                    dbu.executeQuery(payment_sql);
+                    string payment_sql = "insert into tb_student_application_Payment_List(feepayment,paymentdate,amount,orderInfo,\r\n                                                transactionNo,vpcmessage,Payment_mode,response)\r\n                                                values('1',getdate(),'" + (Request.Form["TXNAMOUNT"] ?? "").Replace("'", "''") + "','" + (Request.Form["MERC_UNQ_REF"] ?? "").Replace("'", "''") + "','" + TXNID.Replace("'", "''") + "','" + STATUS.Replace("'", "''") + "','Pay with Paytm','" + responseData.Replace("'", "''") + "')";
+                    if (dbu.executeQuery(payment_sql) == null)
+                    {
+                        loggerpgpt.write("///////////////////Payment Log For STUDENT APP NO: " + ORDERID + " not saved :" + payment_sql);
+                    }
                 }
 
                 catch (Exception ex)
-                { }
+                {
+                    loggerpgpt.write("///////////////////Payment Log For STUDENT APP NO: " + ORDERID + "Catch MSG :" + ex.ToString());
+                }
 
                 if (STATUS== "TXN_SUCCESS" && CheckSum.verifyCheckSum(merchantKey, postedParameters, CHECKSUMHASH))
                 {
@@ -257,7 +262,7 @@ namespace bratalix.Controllers
                                 json += "\"paymentsubmode\":\"" + PAYMENTMODE + "\",";
                                 json += "\"paymentstatus\":\"Paid\",";
                                 json += "\"Status\":\"Paid\",";
-                                json += "\"paymentdate\":\"" + DateTime.Parse(date).ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
+                                json += "\"paymentdate\":\"" + DateTime.Parse(date).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ") + "\",";
                                 json += "\"ApplicationNo\":\"" + Session["appno"].ToString() + "\",";
                                 json += "\"Company\":\"OBLENIX\"";
                                 json += "}}";
@@ -289,7 +294,7 @@ namespace bratalix.Controllers
                                             var parser = new JavaScriptSerializer();
                                             dynamic accessTokenObj = parser.Deserialize<object>(result);
 
-                                            if (!string.IsNullOrEmpty(accessTokenObj["access_token"]))
+                                            if (accessTokenObj.ContainsKey("access_token") && !string.IsNullOrEmpty(accessTokenObj["access_token"]))
                                             {
                                                 try
                                                 {
@@ -317,7 +322,7 @@ namespace bratalix.Controllers
                                                             var parser1 = new JavaScriptSerializer();
                                                             dynamic leadObj = parser1.Deserialize<object>(result1);
 
-                                                            if (leadObj["id"] != null)
+                                                            if (leadObj.ContainsKey("id") && leadObj["id"] != null)
                                                             {
                                                                 if (!string.IsNullOrEmpty(leadObj["id"]))
                                                                 {
@@ -351,8 +356,8 @@ namespace bratalix.Controllers
                                             }
                                             else
                                             {
-                                                salesForceError += Convert.ToString(accessTokenObj["access_token"]);
-                                                logger.write("//// SalesForce-S3-Paytm-AccessToken :-" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + accessTokenObj["access_token"] + " /////");
+                                                salesForceError += result;
+                                                logger.write("//// SalesForce-S3-Paytm-AccessToken :-" + SalesForceStudName + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result + " /////");
                                             }
 
                                         }
