@@ -11,16 +11,22 @@ namespace bratalix.Gutils
 
         private ICryptoTransform transform(bool encrypt)
         {
-            Aes aes = Aes.Create();
-            aes.Key = secret;
-            aes.IV = MD5.Create().ComputeHash(secret);
-            return encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor();
+            using (Aes aes = Aes.Create())
+            using (MD5 md5 = MD5.Create())
+            {
+                aes.Key = secret;
+                aes.IV = md5.ComputeHash(secret);
+                return encrypt ? aes.CreateEncryptor() : aes.CreateDecryptor();
+            }
         }
 
         public string Encrypt(string text)
         {
             byte[] plain = Encoding.UTF8.GetBytes(text ?? "");
-            return Convert.ToBase64String(transform(true).TransformFinalBlock(plain, 0, plain.Length));
+            using (ICryptoTransform encryptor = transform(true))
+            {
+                return Convert.ToBase64String(encryptor.TransformFinalBlock(plain, 0, plain.Length));
+            }
         }
 
         public string Decrypt(string text)
@@ -28,7 +34,10 @@ namespace bratalix.Gutils
             try
             {
                 byte[] cipher = Convert.FromBase64String(text);
-                return Encoding.UTF8.GetString(transform(false).TransformFinalBlock(cipher, 0, cipher.Length));
+                using (ICryptoTransform decryptor = transform(false))
+                {
+                    return Encoding.UTF8.GetString(decryptor.TransformFinalBlock(cipher, 0, cipher.Length));
+                }
             }
             catch (Exception)
             {
