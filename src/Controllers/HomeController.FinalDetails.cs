@@ -206,6 +206,7 @@ namespace bratalix.Controllers
                                 }
                                 else
                                 {
+                                    SalesForceError += SalesForceTokenResult;
                                     logger.write("//// SalesForce-S4-AccessToken :-" + Session["email"].ToString() + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + SalesForceTokenResult + " /////");
                                 }
                             }

@@ -262,6 +262,7 @@ namespace bratalix.Controllers
                                         }
                                         else
                                         {
+                                            salesForceError = salesForceError + result;
                                             logger.write("//// SalesForce-S3-PayU-AccessToken :-" + name + " - " + email + " - " + DateTime.Now.Date.ToString("dd/MM/yyyy") + " - " + result + " /////");
                                         }
                                     }
